@@ -1,0 +1,10 @@
+namespace SESAR.Models
+{
+    public enum SEMessengingMode
+    {
+        None,
+        Send,
+        Receive,
+        SendAndReceived
+    }
+}
