@@ -5,17 +5,12 @@ using System.ServiceProcess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SESAR.CommonCode.Models.ParentArgs;
 using SecureExchangesSDK.Helpers;
-using SecureExchangesSDK.Models;
 using SecureExchangesSDK.SecureExchanges;
 using SESAR.Config;
 using SESAR.Helpers;
 using SecureExchangesSDK.Models.Answer;
-using SecureExchangesSDK.Models.Entity;
 using SecureExchangesSDK.Models.Args;
-using SESAR.CommonCode.Helpers;
-using SecureExchangesSDK.CallBack.Models;
 using Newtonsoft.Json;
 using SecureExchangesSDK.Models.Enum;
 using SecureExchangesSDK.Models.Transport;
@@ -496,7 +491,7 @@ namespace SESAR
                 // encrypted callback, so the receiver can rebuild the same layout.
                 FillFilesStructure(instance, instance.PathSendFolder, instance.PathSendFolder, manifestList);
 
-                string manifestContent = JsonConvert.SerializeObject(manifestList);
+                string manifestContent = JsonConvert.SerializeObject(new SesarManifest { FilesLocation = manifestList });
                 var files = manifestList.ConvertAll(item => item.FullPath);
                 // When the send folder holds no files, no message is sent and no messaging entry
                 // is created.
@@ -507,7 +502,8 @@ namespace SESAR
                     var callBackObject = new CallBackObject
                     {
                         SecureExchangesURL = response.URL,
-                        CallBackParameters = manifestContent
+                        CallBackParameters = manifestContent,
+                        Password = instance.MessagePassword
                     };
 
                     // The callback is encrypted with the instance key and IV. The hash key travels
@@ -676,7 +672,7 @@ namespace SESAR
                     // from the first recipient.
                     if (manifest != null) 
                     {
-                        var secureExchangeRecipient = manifest.Recipients.FirstOrDefault();
+                        var secureExchangeRecipient = manifest.Recipients?.FirstOrDefault();
                         if (secureExchangeRecipient != null) 
                         {
                             encodeInSubject = $"Message sent on :{secureExchangeRecipient.DateSent}";

@@ -8,24 +8,16 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.ServiceProcess;
-using SecureExchangesSDK.Helpers.RestRequest;
-using SecureExchangesSDK.SESAPI;
-using SecureExchangesSDK.SESAPI.CustomWebApi.Request;
-using SecureExchangesSDK.SecureExchanges;
-using SESAR.Handles;
 using SESAR.Helpers;
 using SESARCore.Manager;
-using SecureExchangesSDK.Models.Answer;
 using SecureExchangesSDK.Models.Messenging;
 using SecureExchangesSDK.Models.Transport;
-using SESAR.UpdateManager;
 using SecureExchangesSDK.Helpers;
 using PermissionSet = System.Security.PermissionSet;
 using SESAR.Config;
-using SESARCore.Models;
+using SESAR.Models;
 using Newtonsoft.Json;
 using SESARCore.Models.Data;
-using SecureExchangesSDK.Models.MetaData;
 
 namespace SESAR
 {

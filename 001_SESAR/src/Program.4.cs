@@ -4,12 +4,10 @@ using SESAR.Models;
 using SESARCore.Manager;
 using SESARCore.Models.Contract;
 using SecureExchangesSDK.Helpers;
-using SecureExchangesSDK.Models;
 using SecureExchangesSDK.Models.Answer;
 using SecureExchangesSDK.Models.Args;
 using SecureExchangesSDK.Models.Enum;
 using SecureExchangesSDK.Models.Transport;
-using SecureExchangesSDK.Resources;
 using SecureExchangesSDK.SecureExchanges;
 using System;
 using System.Collections.Generic;
@@ -146,10 +144,8 @@ namespace SESAR
         private async static void RemoveThreadToProcess(Config.SESARConfig instance, SESARProcessExecution thread)
         {
             LogHelper.WriteVerbose(instance, String.Format("Thread to process {0}", instance.ThreadToProcess));
-            // The ThreadToProcess and ThreadInExecution flags are cleared here only while
-            // ForceStop is set. Otherwise this overload only logs the current ThreadToProcess
-            // value and changes nothing.
-            if (instance.ForceStop)
+            // The ThreadToProcess and ThreadInExecution flags are cleared, so the loop of this
+            // process ends.
             {
                 // Subtraction is applied only when every bit of the flag is present. Without that
                 // check, -= on a flags value that lacks the bit would corrupt other flags.
@@ -670,6 +666,7 @@ namespace SESAR
 
         private static void StartUpdateCheckupThread(String version)
         {
+            Task.Run(() => KeepServiceUpToDate(version));
         }
 
         private static String GetInstallerPath()
@@ -840,15 +837,8 @@ namespace SESAR
                         }
                         finally
                         {
-                            if (instance.RefreshInterval == 0)
-                            {
-                                // With RefreshInterval 0, there is no wait between checks.
-                                RemoveThreadExecution(instance, SESARProcessExecution.DBHEALTHCHECK, 0);
-                            }
-                            else
-                            {
-                                RemoveThreadExecution(instance, SESARProcessExecution.DBHEALTHCHECK, 30000);
-                            }
+                            // The checks are 30 seconds apart, whatever the RefreshInterval.
+                            RemoveThreadExecution(instance, SESARProcessExecution.DBHEALTHCHECK, 30000);
                         }
                     }
 

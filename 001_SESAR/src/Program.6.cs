@@ -1,17 +1,13 @@
 using Newtonsoft.Json;
-using SecureExchangesSDK;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Args;
-using SecureExchangesSDK.Models.Entity;
 using SecureExchangesSDK.Models.Enum;
 using SecureExchangesSDK.Models.Messenging;
 using SecureExchangesSDK.Models.Transport;
 using SESAR.Config;
 using SESAR.Helpers;
-using SESARCore;
 using SESARCore.Helper;
 using SESARCore.Manager;
-using SESARCore.Models.Contract;
 using SESARCore.Models.Data;
 using System;
 using System.Collections.Generic;
@@ -97,10 +93,10 @@ namespace SESAR
                     foreach (var element in item)
                     {
                         req++;
-                        // Stays RequestNotProcessed on the index path when the files are found and
-                        // decrypt without error; the catch blocks below turn it into
+                        // Stays Pending on the index path when the files are found and decrypt
+                        // without error, so that the send turns it into Success or Error; the catch blocks below turn it into
                         // FailedMessageRetrieved.
-                        var requestStatus = RestoreRequestStatus.RequestNotProcessed;
+                        var requestStatus = RestoreRequestStatus.Pending;
                         if (recipient == null)
                             recipient = new RecipientInfo { Email = item.Key, Phone = element.Recipient.Phone };
 

@@ -1,23 +1,16 @@
 using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
-using Microsoft.Graph.Core;
 using Newtonsoft.Json;
-using SecureExchangesSDK;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Args;
-using SecureExchangesSDK.Models.Entity;
 using SecureExchangesSDK.Models.Transport;
-using SecureExchangesSDK.Models.Transport.Countries;
 using SecureExchangesSDK.SecureExchanges;
 using SESAR.Config;
 using SESAR.Helpers;
 using SESAR.Models;
-using SESARCore;
 using SESARCore.Helpers;
 using SESARCore.Manager;
-using SESARCore.Models;
-using SESARCore.Models.Contract;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -33,7 +26,6 @@ using System.Reflection;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.ServiceProcess;
-using SecureExchangesSDK.Models.Transport.Sms;
 
 namespace SESAR
 {
@@ -93,6 +85,10 @@ namespace SESAR
 
         static bool verbose = false;
         static SESARCore.Config.InstanceConfigFile _instancesFile = null;
+        /// <summary>
+        /// Shared by every background loop so that the ThreadToProcess and ThreadInExecution flags
+        /// of an instance are changed under one lock.
+        /// </summary>
         static readonly object _lock = new object();
 
         private static void AddRecipientTrackingEntries(
@@ -149,6 +145,11 @@ namespace SESAR
                             try
                             {
                                 manifest = JsonConvert.DeserializeObject<SecureExchangesSDK.Models.Messenging.StoreManifest>(File.ReadAllText(manifestFile));
+                                // An old-format manifest also reads as a StoreManifest, one with no recipients.
+                                if (manifest?.Recipients == null && manifest?.TrackingRecipientList == null)
+                                {
+                                    manifest = null;
+                                }
                                 if (manifest != null)
                                 {
                                     AddSotreManifestEntries(instance, manifest, Path.GetDirectoryName(manifestFile));

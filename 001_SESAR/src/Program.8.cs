@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
-using SecureExchangesSDK.Models.Messenging;
 using SecureExchangesSDK.SecureExchanges;
 using SESAR.Config;
 using SESAR.Helpers;
@@ -22,12 +21,6 @@ namespace SESAR
 {
     public partial class Program
     {
-        /// <summary>
-        /// Shared by every background loop so that the ThreadToProcess and ThreadInExecution flags
-        /// of an instance are changed under one lock.
-        /// </summary>
-        public static object _lock = new object();
-
         /// <summary>
         /// Event log IDs written with error entries; keep the numbers stable so existing log
         /// filters still match.

@@ -1,25 +1,14 @@
 using Newtonsoft.Json;
 using SecureExchangesSDK.Helpers;
-using SecureExchangesSDK.Models;
 using SecureExchangesSDK.Models.Answer;
 using SecureExchangesSDK.Models.Args;
-using SecureExchangesSDK.Models.Entity;
-using SecureExchangesSDK.Models.Helpers;
 using SecureExchangesSDK.Models.Messenging;
 using SecureExchangesSDK.Models.Transport;
-using SecureExchangesSDK.Services.Answer;
-using SecureExchangesSDK.Services.ModelXml;
-using SecureExchangesSDK;
 using SecureExchangesSDK.SecureExchanges;
-using SecureExchangesSDK.Services.Helpers;
-using SecureExchangesSDK.Services.Messenging;
 using SESAR.Config;
 using SESAR.Helpers;
-using SESAR.Services.Helpers;
 using SESARCore.Config;
-using SESARCore.Helpers;
 using SESARCore.Manager;
-using SESARCore.Models.Answer.Manifest;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -161,6 +150,7 @@ namespace SESAR
                                 {
                                     // If the value does not parse, TryParse sets verbose to false.
                                     bool.TryParse(value, out verbose);
+                                    LogHelper.SetVerbose(verbose);
                                     break;
                                 }
                         }
@@ -741,10 +731,8 @@ namespace SESAR
             {
                 foreach (string dir in directories)
                 {
-                    // Each subfolder result overwrites the flag, so only the last subfolder's
-                    // outcome counts. A failure in an earlier subfolder followed by a success
-                    // leaves the flag false.
-                    hasBeenCompletelyMigrated = !ExecuteMigrationOfDirectory(instance, dir);
+                    // A failure in any subfolder keeps the flag set.
+                    hasBeenCompletelyMigrated |= !ExecuteMigrationOfDirectory(instance, dir);
                 }
             }
 
@@ -867,7 +855,7 @@ namespace SESAR
 
                             // fSize is not used. Errors come back through getError and are
                             // rethrown so the catch below can sort them.
-                            originalFilePath = DecryptFileForMigration(instance, filePathInDir, messageTmpFolder, out messageFileName, out long fSize, out getError, "");
+                            originalFilePath = DecryptFileForMigration(instance, filePathInDir, messageTmpFolder, out messageFileName, out long fSize, out getError, sekfile);
                             if (getError != null)
                             {
                                 throw getError;

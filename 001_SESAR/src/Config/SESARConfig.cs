@@ -9,7 +9,6 @@ using System.IO;
 using System.Configuration;
 
 using SecureExchangesSDK.Models.Transport;
-using SecureExchangesSDK.SecureExchanges;
 
 using System.Collections.Generic;
 
@@ -20,7 +19,6 @@ using SESAR.Models;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
 using System.Diagnostics;
-using SESARCore.Models;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 

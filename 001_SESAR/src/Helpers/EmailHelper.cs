@@ -2,7 +2,6 @@ using System;
 
 using SecureExchangesSDK.Models.Transport;
 using Microsoft.Graph;
-using SecureExchangesSDK.Models.Answer;
 using SecureExchangesSDK.Models.Messenging;
 using System.Text;
 using SESAR.Config;

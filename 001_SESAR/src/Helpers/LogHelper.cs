@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
 
-using SESARCore.Models.Args;
 using System.Diagnostics;
 
 using SESAR.Config;
-using SecureExchangesSDK.Models.Transport;
 using SESARCore.Manager;
 using SESARCore.Helpers;
 using SecureExchangesSDK.Helpers;
@@ -28,18 +26,18 @@ namespace SESAR.Helpers
         /// and write it to the console in verbose mode
         /// </summary>
         /// <param name="msg">message to write</param>
-        /// <param name="sendOnline">flag to activate or not messager online</param>
-        /// <param name="messageType">Type of message send online</param>
+        /// <param name="verboseDebug">flag to activate or not messager online</param>
+        /// <param name="messengingLogrequestType">Type of message send online</param>
         /// <param name="eventID">Id of the event</param>
-        /// <param name="addToEventViewer">Flag to active writing to the event viewer</param>
+        /// <param name="notify">Flag to active writing to the event viewer</param>
         /// <param name="eventViewerEvent">Type of event (Information, Error..) </param>
-        public static void WriteVerbose(SESARConfig instance,
+        public static void WriteVerbose(this SESARConfig instance,
             string msg, 
-            bool sendOnline = false, 
-            bool notifyContact = false,
-            MessengingLogRequestType messageType = MessengingLogRequestType.Information,
+            bool verboseDebug = false, 
+            bool isErrorLog = false,
+            MessengingLogRequestType messengingLogrequestType = MessengingLogRequestType.Information,
             int eventID = 0,
-            bool addToEventViewer = false,
+            bool notify = false,
             EventLogEntryType eventViewerEvent = EventLogEntryType.Information)
         {
             try
@@ -54,26 +52,26 @@ namespace SESAR.Helpers
                 }
 
                 // addiing to log online
-                if ((sendOnline || notifyContact) && instance.NotificationBags != null)
+                if ((verboseDebug || isErrorLog) && instance.NotificationBags != null)
                 {
                     try
                     {
                         msg = instance.ConfigName + " : " + msg;
 
-                        _ = MessengingHelper.LogMessengingRequests(msg, messageType, instance.NotificationBags, new SecureExchangesSDK.Models.Args.BaseAPIArgs()
+                        _ = MessengingHelper.LogMessengingRequests(msg, messengingLogrequestType, instance.NotificationBags, new SecureExchangesSDK.Models.Args.BaseAPIArgs()
                         {
                             EndPointUri = Program.EndPointURI,
                             Serial = instance.Serial, 
                             ApiUser = instance.APIUser, 
                             ApiPassword = instance.APIKey
-                        }, notifyContact);
+                        }, isErrorLog);
                     }
                     catch
                     {
 
                     }
 
-                    if (messageType == MessengingLogRequestType.Error)
+                    if (messengingLogrequestType == MessengingLogRequestType.Error)
                     {
                         try
                         {
@@ -87,7 +85,7 @@ namespace SESAR.Helpers
                 }
 
                 // adding to event viewer
-                if (addToEventViewer)
+                if (notify)
                 {
                     try
                     {

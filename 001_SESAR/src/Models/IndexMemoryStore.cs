@@ -1,11 +1,7 @@
-using SecureExchangesSDK;
-using SecureExchangesSDK.Models.Messenging;
 using System.IO;
 using System.Collections.Concurrent;
 using System;
 using Newtonsoft.Json;
-using SecureExchangesSDK.SecureExchanges;
-using SecureExchangesSDK.Models.Enum;
 
 namespace SESAR.Models
 {

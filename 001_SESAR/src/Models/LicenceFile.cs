@@ -3,7 +3,6 @@ using System;
 
 using Newtonsoft.Json;
 using SecureExchangesSDK.Helpers;
-using SecureExchangesSDK.Models.Entity;
 using SecureExchangesSDK.Models.Transport;
 
 namespace SESAR.Models

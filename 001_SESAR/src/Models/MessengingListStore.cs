@@ -1,4 +1,3 @@
-using SecureExchangesSDK.Models.Messenging;
 
 namespace SESAR.Models
 {

@@ -1,6 +1,3 @@
-using SecureExchangesSDK.Models.Entity;
-using SecureExchangesSDK.Models.Transport;
-using SecureExchangesSDK.Helpers;
 
 using Newtonsoft.Json;
 using Microsoft.Graph;
