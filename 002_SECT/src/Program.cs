@@ -137,7 +137,7 @@ namespace SECT
                             {
                                 try
                                 {
-                                    Console.WriteLine(GeneratePKCSKeys(4096));
+                                    Console.WriteLine(GeneratePKCSKeys(int.Parse(value)));
                                 }
                                 catch (Exception ex)
                                 {

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Resources;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using SecureExchangesSDK.Models.Transport;
 using System.Collections.Generic;
 using SecureExchangesSDK.Helpers;
 using System.Diagnostics;
