@@ -23,7 +23,7 @@ namespace SESAR.Helpers
         /// <returns>A linha criada</returns>
         private static string CreateHeaderLine(string title, string value)
         {
-            return "<p style='padding:2px; margin:1px;'><strong>" + HttpUtility.HtmlEncode(title) + "</strong>: " + HttpUtility.HtmlEncode(value) + "</p>";
+            return "<p style='padding:2px; margin:1px;'><strong>" + System.Net.WebUtility.HtmlEncode(title) + "</strong>: " + System.Net.WebUtility.HtmlEncode(value) + "</p>";
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace SESAR.Helpers
             string content = response.Message;
 
             string htmlMessage = HtmlHelper.RemoveUnwantedTag(
-                              HttpUtility.HtmlDecode(content),
+                              System.Net.WebUtility.HtmlDecode(content),
                               new[] { "iframe", "style", "html", "link", "script", "head", "frameset", "frame" }
                               );
 
