@@ -788,8 +788,7 @@ namespace SESAR
                     if (instance.RefreshInterval == 0)
                     {
                         // With no refresh interval, the process is removed from both flag sets
-                        // without waiting. It is removed from ThreadToProcess only if ForceStop is
-                        // already set.
+                        // without waiting, so the loop ends.
                         RemoveThreadToProcess(instance, SESARProcessExecution.MIGRATE, 0);
                         RemoveThreadExecution(instance, SESARProcessExecution.MIGRATE, 0);
                     }

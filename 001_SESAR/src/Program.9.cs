@@ -306,7 +306,7 @@ namespace SESAR
         {
             LogHelper.WriteVerbose(instance, $"Signature resend {request.MessengingSignResendID} rejected : {ex.Detail}", false, false, MessengingLogRequestType.Error);
             request.Status = ex is ResendRetryLaterException ? MessengingSignResendStatus.RetryLater : MessengingSignResendStatus.Error;
-            request.Reason = ex.Message;
+            request.Reason = ex.Reason;
             rejected.Add(request);
         }
     }
