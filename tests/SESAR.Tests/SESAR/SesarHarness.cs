@@ -4,6 +4,7 @@ using SecureExchangesSDK.Models.Enum;
 using SESAR.Config;
 using SESAR.Models;
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -24,6 +25,13 @@ namespace SESAR.Tests
         private static readonly Lazy<string> _comKey = new Lazy<string>(() => CryptoHelper.CreateNewPrivateKey(1024));
 
         internal readonly string WorkPath = Path.Combine(Path.GetTempPath(), "sesar-tests", Guid.NewGuid().ToString());
+        private readonly List<SESARConfig> _instances = new List<SESARConfig>();
+
+        static SesarTest()
+        {
+            // The loops that never end (database health checks) each keep a pool thread.
+            ThreadPool.SetMinThreads(64, 64);
+        }
 
         protected SesarTest()
         {
@@ -36,6 +44,8 @@ namespace SESAR.Tests
 
         public virtual void Dispose()
         {
+            // Ends the loops of the test's instances.
+            _instances.ForEach(i => i.ForceStop = true);
             if (Directory.Exists(WorkPath))
             {
                 Directory.Delete(WorkPath, true);
@@ -79,6 +89,7 @@ namespace SESAR.Tests
             };
             SESARConfig instance = JsonConvert.DeserializeObject<SESARConfig>(JsonConvert.SerializeObject(config));
             instance.ConfigName = name + "_" + Guid.NewGuid().ToString("N");
+            _instances.Add(instance);
             Directory.CreateDirectory(instance.PathSendFolder);
             Directory.CreateDirectory(instance.PathReceivedFolder);
             Directory.CreateDirectory(instance.PathStoreFolder);
