@@ -1,0 +1,80 @@
+using MongoDB.Driver;
+using SecureExchangesSDK.Helpers;
+using SESAR.Config;
+using SESARCore.Models.Data;
+using System;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace SESAR.Tests
+{
+    public class DatabaseHealthTests : SesarTest
+    {
+        private SESARConfig _instance;
+
+        /// <summary>An instance in DB mode whose database (on the returned port) does not answer.</summary>
+        private int NewInstanceWithStoppedDatabase()
+        {
+            int port;
+            using (MongoServer mongo = new MongoServer())
+            {
+                port = mongo.Port;
+                _instance = NewInstance("health");
+                _instance.MongoDBConnectionString = mongo.ConnectionString;
+                _instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+            }
+            return port;
+        }
+
+        public override void Dispose()
+        {
+            // Ends the health-check threads after their current wait.
+            _instance.ForceStop = true;
+            base.Dispose();
+        }
+
+        // The health loop: the instance switches to files mode while the database does not answer,
+        // and back to the database when it answers again (each call's first check runs at once).
+        [Fact]
+        public void DatabaseDownSwitchesToFilesModeAndBack()
+        {
+            int port = NewInstanceWithStoppedDatabase();
+            Assert.False(_instance.IgnoreDatabase);
+
+            Call("DBHealthCheckLoop", _instance);
+            Assert.True(_instance.IgnoreDatabase);
+            Assert.True(_instance.FallbackEngaged);
+
+            using (new MongoServer(port))
+            {
+                Call("DBHealthCheckLoop", _instance);
+                Assert.False(_instance.IgnoreDatabase);
+                Assert.False(_instance.FallbackEngaged);
+            }
+        }
+
+        // The health-check thread sets the fallback flag while the database does not answer and
+        // clears it when it answers again; with RefreshInterval 0 it still waits between checks.
+        [Fact]
+        public void HealthCheckThreadTogglesTheFallbackFlagWithoutBusyLoop()
+        {
+            int port = NewInstanceWithStoppedDatabase();
+            Call("StartDBHealthCheckThread", _instance);
+            WaitUntil(() => _instance.FallbackEngaged, 30);
+
+            using (MongoServer mongo = new MongoServer(port))
+            {
+                Call("StartDBHealthCheckThread", _instance);
+                WaitUntil(() => !_instance.FallbackEngaged, 30);
+                Thread.Sleep(2000);
+
+                // Each finished wait between two checks writes this line to the instance's log.
+                int checks = new MongoClient(mongo.ConnectionString).GetDatabase("sesar").GetCollection<LogDBObj>("Logs")
+                    .Find(l => l.ConfigName == _instance.ConfigName).ToList()
+                    .Count(l => l.Message.Contains("Thread Undo execution") && l.Message.Contains("DBHEALTHCHECK"));
+                Assert.True(checks < 3, checks + " checks");
+            }
+        }
+    }
+}
