@@ -96,8 +96,7 @@ namespace SESAR.Tests
             using (MongoServer mongo = new MongoServer())
             {
                 SESARConfig instance = NewAdInstance();
-                instance.MongoDBConnectionString = mongo.ConnectionString;
-                instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+                UseDatabase(instance, mongo);
                 SyncTwice(instance);
 
                 Assert.Equal("DEBASE", new PlanUserManager(instance).GetAllPlanUsers(out _).Single(u => u.User.Mail == "ana@example.com").PlanId);

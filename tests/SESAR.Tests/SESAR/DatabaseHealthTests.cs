@@ -21,17 +21,9 @@ namespace SESAR.Tests
             {
                 port = mongo.Port;
                 _instance = NewInstance("health");
-                _instance.MongoDBConnectionString = mongo.ConnectionString;
-                _instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+                UseDatabase(_instance, mongo);
             }
             return port;
-        }
-
-        public override void Dispose()
-        {
-            // Ends the health-check threads after their current wait.
-            _instance.ForceStop = true;
-            base.Dispose();
         }
 
         // The health loop: the instance switches to files mode while the database does not answer,

@@ -60,7 +60,6 @@ namespace SESAR.Tests
                 }
                 string online = File.ReadAllText(Path.Combine(StorePath, "logs", instance.Serial + ".log"));
                 Assert.Contains("\tSendEmail\tnotify=True\t" + instance.ConfigName + " : System.", online);
-                instance.ForceStop = true;
             }
         }
 

@@ -24,8 +24,7 @@ namespace SESAR.Tests
         private SESARConfig NewDbInstance()
         {
             SESARConfig instance = NewInstance("migrate");
-            instance.MongoDBConnectionString = _mongo.ConnectionString;
-            instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+            UseDatabase(instance, _mongo);
             return instance;
         }
 

@@ -54,8 +54,7 @@ namespace SESAR.Tests
             using (MongoServer mongo = new MongoServer())
             {
                 SESARConfig instance = NewInstance("resenddb");
-                instance.MongoDBConnectionString = mongo.ConnectionString;
-                instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+                UseDatabase(instance, mongo);
                 File.WriteAllText(Path.Combine(instance.PathSendFolder, "b.pdf"), "content of b.pdf");
                 RunOnce(instance, SESARProcessExecution.SYNC);
                 Guid trackingID = new MongoClient(mongo.ConnectionString).GetDatabase("sesar")

@@ -138,8 +138,7 @@ namespace SESAR.Tests
             using (MongoServer mongo = new MongoServer())
             {
                 SESARConfig instance = NewInstance("restoredb");
-                instance.MongoDBConnectionString = mongo.ConnectionString;
-                instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+                UseDatabase(instance, mongo);
                 File.WriteAllText(Path.Combine(instance.PathSendFolder, "a.txt"), "alpha");
                 RunOnce(instance, SESARProcessExecution.SYNC);
                 Assert.Empty(Directory.GetFiles(instance.PathStoreFolder, "*", SearchOption.AllDirectories));

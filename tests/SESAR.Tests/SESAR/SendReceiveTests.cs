@@ -82,8 +82,7 @@ namespace SESAR.Tests
             using (MongoServer mongo = new MongoServer())
             {
                 SESARConfig instance = NewInstance("db");
-                instance.MongoDBConnectionString = mongo.ConnectionString;
-                instance.DBKeyBase64 = Key;
+                UseDatabase(instance, mongo);
                 WriteSendFiles(instance);
 
                 RunOnce(instance, SESARProcessExecution.SYNC);
@@ -96,8 +95,6 @@ namespace SESAR.Tests
                 string copy = Path.Combine(WorkPath, "b.txt");
                 Assert.Null(new SESARFileManager(instance).DownloadFile(b.FileHash, copy, instance.DBKey).Result);
                 Assert.Equal("content of b", File.ReadAllText(copy));
-                // Ends the database health check loops of the instance (they run until it is stopped).
-                instance.ForceStop = true;
             }
         }
 
@@ -147,8 +144,7 @@ namespace SESAR.Tests
             using (MongoServer mongo = database ? new MongoServer() : null)
             {
                 SESARConfig instance = NewInstance("retry", SEMessengingMode.Send);
-                instance.MongoDBConnectionString = mongo?.ConnectionString;
-                instance.DBKeyBase64 = Key;
+                UseDatabase(instance, mongo);
                 WriteSendFiles(instance);
                 RunOnce(instance, SESARProcessExecution.SYNC);
                 string files = Path.Combine(Directory.GetDirectories(Path.Combine(StorePath, "messages")).Single(), "files");
@@ -179,7 +175,6 @@ namespace SESAR.Tests
                     Assert.False(File.Exists(cacheFile));
                     Assert.True(File.Exists(Path.Combine(Directory.GetDirectories(instance.PathStoreFolder).Single(), "sub", "b.txt")));
                 }
-                instance.ForceStop = true;
             }
         }
 
@@ -190,8 +185,7 @@ namespace SESAR.Tests
         {
             MongoServer mongo = new MongoServer();
             SESARConfig instance = NewInstance("fallback");
-            instance.MongoDBConnectionString = mongo.ConnectionString;
-            instance.DBKeyBase64 = Key;
+            UseDatabase(instance, mongo);
             WriteSendFiles(instance);
             TextWriter console = Console.Out;
             // The database stops when the download of the message begins (a verbose log line).
@@ -207,7 +201,6 @@ namespace SESAR.Tests
                 LogHelper.SetVerbose(false);
                 Console.SetOut(console);
                 killer.Kill();
-                instance.ForceStop = true;
             }
 
             string folder = Directory.GetDirectories(instance.PathStoreFolder).Single();

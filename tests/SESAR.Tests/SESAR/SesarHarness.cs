@@ -96,6 +96,13 @@ namespace SESAR.Tests
             return instance;
         }
 
+        /// <summary>Gives the instance the database of the server (DB mode), or none (files mode).</summary>
+        internal static void UseDatabase(SESARConfig instance, MongoServer mongo)
+        {
+            instance.MongoDBConnectionString = mongo?.ConnectionString;
+            instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+        }
+
         /// <summary>Starts the instance as the service does and waits until the given loops have run once.</summary>
         internal static void RunOnce(SESARConfig instance, SESARProcessExecution loops)
         {

@@ -50,8 +50,7 @@ namespace SESAR.Tests
                 });
 
                 SESARConfig instance = NewInstance("hook");
-                instance.MongoDBConnectionString = mongo?.ConnectionString;
-                instance.DBKeyBase64 = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
+                UseDatabase(instance, mongo);
                 instance.WebHook = "http://127.0.0.1:" + port + "/hook/";
                 instance.WebHookKey = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(32));
                 instance.WebHookIv = Convert.ToBase64String(CryptoHelper.GenerateSecureRandomByteArray(16));
@@ -73,7 +72,6 @@ namespace SESAR.Tests
                 StoreManifest manifest = JsonConvert.DeserializeObject<StoreManifest>(crypted.DecryptStringFromBase64(Convert.FromBase64String(instance.WebHookKey), Convert.FromBase64String(instance.WebHookIv)));
                 Assert.Equal(2, manifest.FilesLocation.Count);
                 Assert.Single(manifest.TrackingRecipientList);
-                instance.ForceStop = true;
             }
         }
     }
