@@ -573,7 +573,7 @@ namespace SESAR
                 {
                     // Disk fallback for webhooks: each file in this folder holds one encrypted
                     // payload, and the file path is used as its identifier.
-                    String directory = ApplicationPath + "\\WebHook\\" + instance.ConfigName;
+                    String directory = GetWebHookDirectory(instance);
 
                     while (ValidateProcess(instance, SESARProcessExecution.WEBHOOK) && !instance.ForceStop)
                     {

@@ -209,9 +209,14 @@ namespace SESAR
                 }
                 ManageDBException(instance, error, "Unable to save the webhook in the database, it is kept in a file. ");
             }
-            string directory = ApplicationPath + "\\WebHook\\" + instance.ConfigName;
+            string directory = GetWebHookDirectory(instance);
             Directory.CreateDirectory(directory);
             File.WriteAllText(Path.Combine(directory, Guid.NewGuid().ToString()), cryptedObject);
+        }
+
+        private static string GetWebHookDirectory(SESARConfig instance)
+        {
+            return ApplicationPath + "\\WebHook\\" + instance.ConfigName;
         }
 
         private static void ManageDBException(SESARConfig instance, Exception ex, string message)
