@@ -62,7 +62,7 @@ namespace SESAR.Tests
                 Thread.Sleep(2000);
 
                 // Each finished wait between two checks writes this line to the instance's log.
-                int checks = new MongoClient(mongo.ConnectionString).GetDatabase("sesar").GetCollection<LogDBObj>("Logs")
+                int checks = mongo.Collection<LogDBObj>("Logs")
                     .Find(l => l.ConfigName == _instance.ConfigName).ToList()
                     .Count(l => l.Message.Contains("Thread Undo execution") && l.Message.Contains("DBHEALTHCHECK"));
                 Assert.True(checks < 3, checks + " checks");

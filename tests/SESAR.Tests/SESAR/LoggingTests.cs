@@ -54,7 +54,7 @@ namespace SESAR.Tests
                 Assert.Equal(!database, trace.Contains(instance.ConfigName + " : Main loop reset"));
                 if (database)
                 {
-                    var logs = new MongoClient(mongo.ConnectionString).GetDatabase("sesar").GetCollection<BsonDocument>("Logs")
+                    var logs = mongo.Collection<BsonDocument>("Logs")
                         .Find(new BsonDocument("ConfigName", instance.ConfigName)).ToList();
                     Assert.Contains(logs, l => l["Message"].AsString == instance.ConfigName + " : Main loop reset");
                 }

@@ -57,8 +57,7 @@ namespace SESAR.Tests
                 UseDatabase(instance, mongo);
                 File.WriteAllText(Path.Combine(instance.PathSendFolder, "b.pdf"), "content of b.pdf");
                 RunOnce(instance, SESARProcessExecution.SYNC);
-                Guid trackingID = new MongoClient(mongo.ConnectionString).GetDatabase("sesar")
-                    .GetCollection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single().TrackingIDs.Single();
+                Guid trackingID = mongo.Collection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single().TrackingIDs.Single();
                 Guid id = Guid.NewGuid();
                 Stored.Place("resend-requests", instance.Serial, id, Request(instance, id, trackingID, "secret"));
 

@@ -142,8 +142,7 @@ namespace SESAR.Tests
                 File.WriteAllText(Path.Combine(instance.PathSendFolder, "a.txt"), "alpha");
                 RunOnce(instance, SESARProcessExecution.SYNC);
                 Assert.Empty(Directory.GetFiles(instance.PathStoreFolder, "*", SearchOption.AllDirectories));
-                StoreManifestDBObj stored = new MongoClient(mongo.ConnectionString).GetDatabase("sesar")
-                    .GetCollection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single();
+                StoreManifestDBObj stored = mongo.Collection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single();
 
                 var result = Restore(instance, stored.TrackingIDs.Single());
 

@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using Newtonsoft.Json;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
@@ -141,6 +142,11 @@ namespace SESAR.Tests
         }
 
         internal string ConnectionString => "mongodb://127.0.0.1:" + Port + "/sesar";
+
+        internal IMongoCollection<T> Collection<T>(string name)
+        {
+            return new MongoClient(ConnectionString).GetDatabase("sesar").GetCollection<T>(name);
+        }
 
         public void Dispose()
         {
