@@ -130,7 +130,9 @@ namespace SESAR
             };
             string html = EmailHelper.CreateHTMLFileContent(response, manifest, instance, EndPointURI);
 
-            bool fallback = false;
+            // A message kept in the store folder while the database is switched off (files mode of an
+            // instance that has one) is named in Fallback/ for the migration, as one whose write fails.
+            bool fallback = instance.IgnoreDatabase && !string.IsNullOrEmpty(instance.MongoDBConnectionString);
             if (!instance.IgnoreDatabase)
             {
                 try

@@ -1,8 +1,10 @@
 using MongoDB.Driver;
 using SecureExchangesSDK.Helpers;
+using SecureExchangesSDK.Models.Enum;
 using SESAR.Config;
 using SESARCore.Models.Data;
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -44,6 +46,21 @@ namespace SESAR.Tests
                 Assert.False(_instance.IgnoreDatabase);
                 Assert.False(_instance.FallbackEngaged);
             }
+        }
+
+        // A message received while the health check has switched the instance to files mode is kept in the
+        // store folder, and a marker in FallbackDirectory names it for the migration.
+        [Fact]
+        public void MessageReceivedDuringAnOutageIsMarkedForTheMigration()
+        {
+            NewInstanceWithStoppedDatabase();
+            Call("DBHealthCheckLoop", _instance);
+            SendReceiveTests.WriteSendFiles(_instance);
+
+            RunOnce(_instance, SESARProcessExecution.SYNC);
+
+            string folder = Directory.GetDirectories(_instance.PathStoreFolder).Single();
+            File.Delete(Directory.GetFiles(_instance.FallbackDirectory).Single(f => File.ReadAllText(f) == folder));
         }
 
         // The health-check thread sets the fallback flag while the database does not answer and
