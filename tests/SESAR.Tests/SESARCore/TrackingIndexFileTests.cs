@@ -144,6 +144,18 @@ namespace SESAR.Tests
             Assert.True(again.IsComplete);
         }
 
+        // Entries not yet written when the process ends: the next start indexes the store folder again.
+        [Fact]
+        public void UnwrittenEntriesMakeTheNextStartIndexAgain()
+        {
+            TrackingIndexFile index = NewIndex();
+            index.Load();
+            Assert.True(index.TryBeginScan());
+            Assert.Null(index.CompleteScan());
+            index.TryAdd(Guid.NewGuid(), "a");
+            Assert.True(NewIndex().Load().ScanRequired);
+        }
+
         [Fact]
         public void ARemovedFileIsWrittenAgainInFull()
         {

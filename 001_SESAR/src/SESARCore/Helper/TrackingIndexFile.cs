@@ -14,8 +14,9 @@ namespace SESARCore.Helper
     /// The index file is a journal, one JSON IndexEntry per line ({"TrackingID":"…","Path":"…"}
     /// followed by "\n"), appended as entries are added. The index file of the previous format
     /// (one JSON IndexEntries object for the whole file) is converted at load. While the store
-    /// folder has to be indexed, a marker file "&lt;index file&gt;.scan" exists beside the index: a scan
-    /// that did not complete (service stopped) is started again after a restart.
+    /// folder has to be indexed, or entries wait to be written, a marker file "&lt;index file&gt;.scan"
+    /// exists beside the index: after a stop before the end of the scan or the write, the store
+    /// folder is indexed again at the next start.
     /// </summary>
     public class TrackingIndexFile
     {
@@ -93,6 +94,10 @@ namespace SESARCore.Helper
                     return false;
                 }
                 _pending.Add(new IndexEntry { TrackingID = trackingID, Path = path });
+                if (_pending.Count == 1)
+                {
+                    WriteScanMarker();
+                }
                 return true;
             }
         }
@@ -129,7 +134,7 @@ namespace SESARCore.Helper
 
                     if (scanMarker && result.Status == IndexLoadStatus.OK)
                     {
-                        result.Detail = "The previous indexing of the store folder did not complete, it starts again.";
+                        result.Detail = "The previous indexing of the store folder, or the write of its entries, did not complete: it starts again.";
                         RequireScan();
                     }
                     _loaded = true;
@@ -231,6 +236,11 @@ namespace SESARCore.Helper
             {
                 _scanPending = true;
             }
+            WriteScanMarker();
+        }
+
+        private void WriteScanMarker()
+        {
             try
             {
                 if (!File.Exists(ScanMarkerPath))
@@ -240,7 +250,7 @@ namespace SESARCore.Helper
             }
             catch (Exception)
             {
-                // Checked by Load; during a run the scan is pending in memory anyway.
+                // Checked by Load; during a run the scan or the entries are pending in memory anyway.
             }
         }
 
@@ -406,19 +416,19 @@ namespace SESARCore.Helper
                     }
                 }
 
-                lock (_pendingLock)
-                {
-                    _pending.RemoveRange(0, batch.Count);
-                }
-
                 bool complete;
                 lock (_scanLock)
                 {
                     complete = !_scanPending && !_scanRunning;
                 }
-                if (complete && File.Exists(ScanMarkerPath))
+                lock (_pendingLock)
                 {
-                    File.Delete(ScanMarkerPath);
+                    _pending.RemoveRange(0, batch.Count);
+                    // The marker stays while entries added meanwhile wait to be written.
+                    if (complete && _pending.Count == 0 && File.Exists(ScanMarkerPath))
+                    {
+                        File.Delete(ScanMarkerPath);
+                    }
                 }
                 return null;
             }
