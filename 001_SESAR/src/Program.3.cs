@@ -167,7 +167,14 @@ namespace SESAR
                             {
                                 instance.WriteVerbose("Directory " + fullPath + " already exist use the directory");
                             }
-                            string filePathDest = Path.Combine(fullPath, Path.GetFileName(file.FilePath));
+                            string fileName = Path.GetFileName(file.FilePath);
+                            // A file named as one of the service's own files takes the "<guid>_" name
+                            // that its manifest entry was given when the messenging was read.
+                            if (string.Compare(fileName, _manifestFileName, true) == 0 || string.Compare(fileName, _emailSentFileName, true) == 0)
+                            {
+                                fileName = Path.GetFileName(found.FileName);
+                            }
+                            string filePathDest = Path.Combine(fullPath, fileName);
 
                             bool copyFile = true;
                             string hashFile2KeepCopy = string.Empty;

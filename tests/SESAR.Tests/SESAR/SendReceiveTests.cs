@@ -75,6 +75,26 @@ namespace SESAR.Tests
             Assert.False(File.Exists(Path.Combine(instance.PathReceivedFolder, "cache_" + instance.ConfigName)));
         }
 
+        // Sent files named as SESAR's own manifest.json and EmailSent.html are stored, with their content,
+        // under the "<guid>_" names of their manifest entries.
+        [Fact]
+        public void SentFilesWithTheServiceFileNamesAreKept()
+        {
+            SESARConfig instance = NewInstance("reserved");
+            File.WriteAllText(Path.Combine(instance.PathSendFolder, "manifest.json"), "sent manifest");
+            File.WriteAllText(Path.Combine(instance.PathSendFolder, "EmailSent.html"), "sent page");
+
+            RunOnce(instance, SESARProcessExecution.SYNC);
+
+            string folder = Directory.GetDirectories(instance.PathStoreFolder).Single();
+            StoreManifest manifest = JsonConvert.DeserializeObject<StoreManifest>(File.ReadAllText(Path.Combine(folder, "manifest.json")));
+            FileLocation sentManifest = manifest.FilesLocation.Single(f => f.FileName.EndsWith("_manifest.json"));
+            FileLocation sentPage = manifest.FilesLocation.Single(f => f.FileName.EndsWith("_EmailSent.html"));
+            Assert.Equal("sent manifest", File.ReadAllText(Path.Combine(folder, sentManifest.FileName)));
+            Assert.Equal("sent page", File.ReadAllText(Path.Combine(folder, sentPage.FileName)));
+            Assert.Equal(Path.Combine(folder, sentPage.FileName), sentPage.FullPath);
+        }
+
         // Receive job, DB mode: the message lands in the database (manifest and files), not in the store folder.
         [Fact]
         public void SentFilesComeBackInTheDatabase()
