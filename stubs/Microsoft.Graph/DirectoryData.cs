@@ -16,9 +16,9 @@ namespace Microsoft.Graph
         public const string AppSettingName = "GraphDirectoryFile";
 
         /// <summary>
-        /// Members per page; small by default so that page loops are used.
+        /// Members per page; by default the service's (100).
         /// </summary>
-        public int PageSize { get; set; } = 2;
+        public int PageSize { get; set; } = 100;
         public List<GroupEntry> Groups { get; set; } = new List<GroupEntry>();
         public List<User> Users { get; set; } = new List<User>();
 
