@@ -655,7 +655,7 @@ namespace SESAR
                             // GUID prefix. For example, a file with the manifest name becomes
                             // "<guid>_" followed by that name, so received files cannot overwrite
                             // the service's own files.
-                            if (string.Compare(manifestFile.FileName, _manifestFileName, true) == 0 || string.Compare(manifestFile.FileName, _emailSentFileName, true) == 0)
+                            if (IsServiceFileName(manifestFile.FileName))
                             {
                                 manifestFile.FileName = Guid.NewGuid().ToString() + "_" + manifestFile.FileName;
                             }

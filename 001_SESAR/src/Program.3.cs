@@ -170,7 +170,7 @@ namespace SESAR
                             string fileName = Path.GetFileName(file.FilePath);
                             // A file named as one of the service's own files takes the "<guid>_" name
                             // that its manifest entry was given when the messenging was read.
-                            if (string.Compare(fileName, _manifestFileName, true) == 0 || string.Compare(fileName, _emailSentFileName, true) == 0)
+                            if (IsServiceFileName(fileName))
                             {
                                 fileName = Path.GetFileName(found.FileName);
                             }
@@ -291,6 +291,12 @@ namespace SESAR
                 }
             }
             return messageCompleteProcess;
+        }
+
+        /// <summary>True for the names of the service's own files of a message folder (case ignored).</summary>
+        private static bool IsServiceFileName(string fileName)
+        {
+            return string.Compare(fileName, _manifestFileName, true) == 0 || string.Compare(fileName, _emailSentFileName, true) == 0;
         }
 
         private static bool IsPathInsideFolder(string basePath, string candidatePath)
