@@ -725,8 +725,14 @@ namespace SESAR
                 return false;
             }
 
+            string[] files = Directory.GetFiles(dirPath);
+
+            // A folder holding a manifest is a message: the files of its subfolders belong to it,
+            // and it is not searched for further message folders.
+            bool isMessageFolder = files.Any(f => string.Compare(Path.GetFileName(f), _manifestFileName, true) == 0);
+
             // Process sub-directories (recursive)
-            string[] directories = Directory.GetDirectories(dirPath);
+            string[] directories = isMessageFolder ? new string[0] : Directory.GetDirectories(dirPath);
             if (directories.Any())
             {
                 foreach (string dir in directories)
@@ -736,7 +742,6 @@ namespace SESAR
                 }
             }
 
-            string[] files = Directory.GetFiles(dirPath);
             if (files.Any())
             {
                 try
@@ -819,7 +824,7 @@ namespace SESAR
                     }
 
                     // For each file, save it if corresponding to its content
-                    foreach (string filePathInDir in files)
+                    foreach (string filePathInDir in Directory.GetFiles(dirPath, "*", SearchOption.AllDirectories))
                     {
                         string messageTmpFolder = string.Empty;
 

@@ -73,9 +73,9 @@ namespace SESAR.Tests
                 && File.ReadAllText(downloaded) == content;
         }
 
-        // The migration job: the messages of the store folder (plain, .secf with the instance key or
-        // with the folder's key.sek, .see) and the folder named in FallbackDirectory go into the
-        // database, and the migration status is complete.
+        // The migration job: the messages of the store folder (plain with a file in a subfolder, .secf
+        // with the instance key or with the folder's key.sek, .see) and the folder named in
+        // FallbackDirectory go into the database, and the migration status is complete.
         [Fact]
         public void StoreFolderAndFallbackFoldersGoIntoTheDatabase()
         {
@@ -87,6 +87,8 @@ namespace SESAR.Tests
             string store = instance.PathStoreFolder;
 
             string plain = WriteMessage(Path.Combine(store, "plain"), "plain");
+            Directory.CreateDirectory(Path.Combine(store, "plain", "sub"));
+            File.WriteAllText(Path.Combine(store, "plain", "sub", "sub.txt"), "content of sub");
             string aes = WriteMessage(Path.Combine(store, "aes"), "aes");
             EncryptSecf(Path.Combine(store, "aes"), instanceKeys.Key, instanceKeys.IV);
             string sek = WriteMessage(Path.Combine(store, "sek"), "sek");
@@ -105,6 +107,7 @@ namespace SESAR.Tests
             RunOnce(instance, SESARProcessExecution.MIGRATE);
 
             Assert.True(IsMigrated(instance, Path.Combine(store, "plain"), plain));
+            Assert.True(IsMigrated(instance, Path.Combine(store, "plain"), "content of sub"));
             Assert.True(IsMigrated(instance, Path.Combine(store, "aes"), aes));
             Assert.True(IsMigrated(instance, Path.Combine(store, "sek"), sek));
             Assert.True(IsMigrated(instance, Path.Combine(store, "see"), see));
