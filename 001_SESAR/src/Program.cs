@@ -727,12 +727,12 @@ namespace SESAR
 
             string[] files = Directory.GetFiles(dirPath);
 
-            // A folder holding a manifest is a message: the files of its subfolders belong to it,
-            // and it is not searched for further message folders.
-            bool isMessageFolder = files.Any(f => string.Compare(Path.GetFileName(f), _manifestFileName, true) == 0);
+            // Find the message.manifest.json file. A folder holding one is a message: the files of
+            // its subfolders belong to it, and it is not searched for further message folders.
+            string manifestPath = files.Where(f => string.Compare(Path.GetFileName(f), _manifestFileName, true) == 0).FirstOrDefault();
 
             // Process sub-directories (recursive)
-            string[] directories = isMessageFolder ? new string[0] : Directory.GetDirectories(dirPath);
+            string[] directories = string.IsNullOrEmpty(manifestPath) ? Directory.GetDirectories(dirPath) : new string[0];
             if (directories.Any())
             {
                 foreach (string dir in directories)
@@ -746,9 +746,6 @@ namespace SESAR
             {
                 try
                 {
-                    // Find the message.manifest.json file
-                    string manifestPath = files.Where(f => string.Compare(Path.GetFileName(f), _manifestFileName, true) == 0).FirstOrDefault();
-
                     // Find the message.sek
                     string sekfile = files.Where(f => string.Compare(Path.GetFileName(f), _keySekFileName, true) == 0).FirstOrDefault();
 
