@@ -1001,8 +1001,8 @@ namespace SESAR
             }
 
             // The flag means "a failure happened", so the return is its negation. A folder with no
-            // files returns true when its last subfolder succeeded, or when it has no subfolders
-            // at all.
+            // files returns true when every subfolder succeeded, or when it has no subfolders at
+            // all.
             return !hasBeenCompletelyMigrated;
         }
     }
