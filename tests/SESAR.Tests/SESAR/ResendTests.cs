@@ -1,11 +1,9 @@
-using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
 using SecureExchangesSDK.Models.Messenging;
 using SESAR.Config;
-using SESARCore.Models.Data;
 using System;
 using System.IO;
 using System.Linq;
@@ -54,10 +52,7 @@ namespace SESAR.Tests
             using (MongoServer mongo = new MongoServer())
             {
                 SESARConfig instance = NewInstance("resenddb");
-                UseDatabase(instance, mongo);
-                File.WriteAllText(Path.Combine(instance.PathSendFolder, "b.pdf"), "content of b.pdf");
-                RunOnce(instance, SESARProcessExecution.SYNC);
-                Guid trackingID = mongo.Collection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single().TrackingIDs.Single();
+                Guid trackingID = SendToDatabase(instance, mongo, "b.pdf", "content of b.pdf").TrackingIDs.Single();
                 Guid id = Guid.NewGuid();
                 Stored.Place("resend-requests", instance.Serial, id, Request(instance, id, trackingID, "secret"));
 

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
@@ -138,11 +137,8 @@ namespace SESAR.Tests
             using (MongoServer mongo = new MongoServer())
             {
                 SESARConfig instance = NewInstance("restoredb");
-                UseDatabase(instance, mongo);
-                File.WriteAllText(Path.Combine(instance.PathSendFolder, "a.txt"), "alpha");
-                RunOnce(instance, SESARProcessExecution.SYNC);
+                StoreManifestDBObj stored = SendToDatabase(instance, mongo, "a.txt", "alpha");
                 Assert.Empty(Directory.GetFiles(instance.PathStoreFolder, "*", SearchOption.AllDirectories));
-                StoreManifestDBObj stored = mongo.Collection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single();
 
                 var result = Restore(instance, stored.TrackingIDs.Single());
 

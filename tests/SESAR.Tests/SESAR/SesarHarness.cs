@@ -4,6 +4,7 @@ using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
 using SESAR.Config;
 using SESAR.Models;
+using SESARCore.Models.Data;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -109,6 +110,15 @@ namespace SESAR.Tests
         {
             Program.Start(new[] { instance }, new string[0]);
             WaitUntil(() => (instance.ThreadToProcess & loops) == SESARProcessExecution.NONE, 120);
+        }
+
+        /// <summary>Sends one file through the instance in DB mode and returns the manifest that its receive stored in the database.</summary>
+        internal static StoreManifestDBObj SendToDatabase(SESARConfig instance, MongoServer mongo, string fileName, string content)
+        {
+            UseDatabase(instance, mongo);
+            File.WriteAllText(Path.Combine(instance.PathSendFolder, fileName), content);
+            RunOnce(instance, SESARProcessExecution.SYNC);
+            return mongo.Collection<StoreManifestDBObj>("StoreManifests").Find(FilterDefinition<StoreManifestDBObj>.Empty).Single();
         }
 
         internal static void WaitUntil(Func<bool> condition, int seconds)
