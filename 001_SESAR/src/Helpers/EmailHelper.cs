@@ -10,6 +10,7 @@ using SecureExchangesSDK.Models.Args;
 using System.Globalization;
 using System.Web;
 using System.Web.UI;
+using Ganss.Xss;
 
 namespace SESAR.Helpers
 {
@@ -36,10 +37,12 @@ namespace SESAR.Helpers
         {
             string content = response.Message;
 
-            string htmlMessage = HtmlHelper.RemoveUnwantedTag(
+            // The decoded message comes from outside senders: what the tag list leaves goes through a sanitizer,
+            // which keeps only safe tags and attributes (no event handlers, scripts or active content).
+            string htmlMessage = new HtmlSanitizer().Sanitize(HtmlHelper.RemoveUnwantedTag(
                               System.Net.WebUtility.HtmlDecode(content),
                               new[] { "iframe", "style", "html", "link", "script", "head", "frameset", "frame" }
-                              );
+                              ));
 
             StringBuilder stringBuilder = new StringBuilder();
             try

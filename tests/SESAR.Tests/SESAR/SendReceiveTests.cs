@@ -75,6 +75,19 @@ namespace SESAR.Tests
             Assert.False(File.Exists(Path.Combine(instance.PathReceivedFolder, "cache_" + instance.ConfigName)));
         }
 
+        // The decoded body of a received message (an outside sender's) is written into EmailSent.html
+        // without event handlers or active tags.
+        [Fact]
+        public void ReceivedMessageBodyIsWrittenWithoutActiveContent()
+        {
+            string body = System.Net.WebUtility.HtmlEncode("<p onclick=\"steal()\">Hello</p><img src=\"a.png\" onerror=\"steal()\"><object data=\"a.swf\"></object>");
+            string html = EmailHelper.CreateHTMLFileContent(new GetMessageResponse { Message = body }, new SesarManifest(), NewInstance("html"), Program.EndPointURI);
+            string shown = html.Substring(0, html.IndexOf("<hr/>ORIGINAL HTML ENCODED MESSAGE BELOW"));
+            Assert.Contains("<p>Hello</p>", shown);
+            Assert.DoesNotContain("steal", shown);
+            Assert.DoesNotContain("<object", shown);
+        }
+
         // Sent files named as SESAR's own manifest.json and EmailSent.html are stored, with their content,
         // under the "<guid>_" names of their manifest entries.
         [Fact]
