@@ -174,7 +174,8 @@ namespace SESAR
         {
             currentMonth = DateTime.Now.Month;
             // There is one log file per year and month in the application base folder. Log reopens
-            // the file when the month changes.
+            // the file when the month changes, after closing the previous one.
+            Trace.Listeners[0].Dispose();
             Trace.Listeners[0] = new TextWriterTraceListener(String.Format("{0}\\Trace_{1}-{2}.log", AppDomain.CurrentDomain.BaseDirectory, DateTime.Now.Year, currentMonth));
         }
 
@@ -477,15 +478,17 @@ namespace SESAR
                 }
 
                 int newInstanceCount = 0;
+                Task singleExecution = Task.CompletedTask;
 
                 // Loop Instances
                 IEnumerable<SESAR.Config.SESARConfig> singleExecutionInstances = instances.Where(i => i.RefreshInterval <= 0);
                 if (singleExecutionInstances != null && singleExecutionInstances.Any())
                 {
                     Start(singleExecutionInstances, args);
-                    // Waits 15 minutes (900000 ms) before the scheduled instances go to the
-                    // service host. Instances with RefreshInterval <= 0 run once.
-                    Task.Delay(900000).Wait();
+                    // Instances with RefreshInterval <= 0 run once. The process is kept 15 minutes
+                    // (900000 ms) for them, waited after the service host returns, so that the
+                    // scheduled instances go to the service host at once.
+                    singleExecution = Task.Delay(900000);
                 }
 
                 IEnumerable<SESAR.Config.SESARConfig> serviceExecutionInstances = instances.Where(i => i.RefreshInterval > 0);
@@ -500,6 +503,7 @@ namespace SESAR
                         ServiceBase.Run(service);
                     }
                 }
+                singleExecution.Wait();
             }
             catch (Exception ex)
             {
@@ -660,9 +664,8 @@ namespace SESAR
                         else if (answer.Status == 404)
                         {
                             Log($"The status of the confirmation is {answer.Status} : {answer.Data}. If it's a new instance you must confirm the instance with the email send to SESAR email address.");
-                            // A 404 means the request is not confirmed. The installer files are
-                            // deleted anyway, so the request must be started again with new files.
-                            CleanNewInstanceFiles(cryptedInstancePath, instanceKeyPath);
+                            // A 404 means the request is not confirmed yet. The installer files are
+                            // kept, so the request completes at a later check once it is confirmed.
                         }
                         else
                         {
@@ -895,7 +898,8 @@ namespace SESAR
                                 SESARCore.Helpers.ErrorHelper.SetIgnoreDatabase(instance, true, true);
                                 // Once the database is switched off for this instance, the next
                                 // call to this method returns false immediately at the
-                                // IgnoreDatabase check.
+                                // IgnoreDatabase check. The message is not complete.
+                                hasBeenCompletelyMigrated = true;
                                 break;
                             }
 
@@ -904,6 +908,7 @@ namespace SESAR
                             {
                                 LogHelper.WriteVerbose(instance, $"***** FATAL ERROR ***** Error while migrating message to DB. (directory path: {dirPath}) Error message: {ex.Message}", false, false, MessengingLogRequestType.ERROR);
                                 SESARCore.Helpers.ErrorHelper.SetIgnoreDatabase(instance, true, true);
+                                hasBeenCompletelyMigrated = true;
                                 break;
                             }
 

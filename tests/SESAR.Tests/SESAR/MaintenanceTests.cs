@@ -92,7 +92,7 @@ namespace SESAR.Tests
         }
 
         // The new-instance job: a confirmed request becomes an instance (backup sent, saved protected
-        // in instance.json, started); a request not confirmed is logged and its files removed.
+        // in instance.json, started); a request not confirmed yet is logged and its files kept until it is.
         [Fact]
         public void ConfirmedRequestBecomesARunningInstance()
         {
@@ -127,10 +127,13 @@ namespace SESAR.Tests
 
                 using (TraceCapture trace = new TraceCapture())
                 {
-                    DropNewInstance(NewInstance("unconfirmed"));
+                    SESARConfig later = NewInstance("unconfirmed");
+                    string laterId = DropNewInstance(later);
                     Assert.Null(Call("ValidateNewInstanceAdd", new List<SESARConfig>()));
-                    Assert.Empty(Directory.GetFiles(newInstanceFolder));
+                    Assert.Equal(2, Directory.GetFiles(newInstanceFolder).Length);
                     Assert.Contains("The status of the confirmation is 404", trace.ToString());
+                    File.Copy(Path.Combine(StorePath, "new-instances", requestId + ".json"), Path.Combine(StorePath, "new-instances", laterId + ".json"));
+                    Assert.Equal(later.ConfigName, ((SESARConfig)Call("ValidateNewInstanceAdd", new List<SESARConfig>())).ConfigName);
                 }
             }
             finally
