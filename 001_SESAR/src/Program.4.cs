@@ -120,7 +120,7 @@ namespace SESAR
             lock (_lock)
             {
                 // The OR is done under _lock because several worker tasks update the same flag set
-                // at once. The removal paths subtract without taking the lock.
+                // at once. The removal paths subtract under the same lock.
                 instance.ThreadInExecution = instance.ThreadInExecution | thread;
             }
         }
@@ -146,6 +146,7 @@ namespace SESAR
             LogHelper.WriteVerbose(instance, String.Format("Thread to process {0}", instance.ThreadToProcess));
             // The ThreadToProcess and ThreadInExecution flags are cleared, so the loop of this
             // process ends.
+            lock (_lock)
             {
                 // Subtraction is applied only when every bit of the flag is present. Without that
                 // check, -= on a flags value that lacks the bit would corrupt other flags.
@@ -184,13 +185,16 @@ namespace SESAR
             }
             // Same guard as above: the flag is subtracted only if it is fully set, so a double
             // removal cannot flip unrelated bits.
-            if ((instance.ThreadInExecution & thread) == thread)
+            lock (_lock)
             {
-                instance.ThreadInExecution -= thread;
-            }
-            else
-            {
-                LogHelper.WriteVerbose(instance, String.Format("Thread {0} not found in thread executing", thread));
+                if ((instance.ThreadInExecution & thread) == thread)
+                {
+                    instance.ThreadInExecution -= thread;
+                }
+                else
+                {
+                    LogHelper.WriteVerbose(instance, String.Format("Thread {0} not found in thread executing", thread));
+                }
             }
             LogHelper.WriteVerbose(instance, String.Format("Thread Undo execution {0}", thread));
 
@@ -202,14 +206,15 @@ namespace SESAR
 
             try
             {
-                // Output is redirected but never read. The process is started and left to run.
+                // Output is not redirected, so the process never waits on an unread pipe. It is
+                // started and left to run; only its handle is released.
                 Process.Start(new ProcessStartInfo(process, args)
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false,
-                    RedirectStandardError = true,
-                    RedirectStandardOutput = true
-                });
+                    RedirectStandardError = false,
+                    RedirectStandardOutput = false
+                })?.Dispose();
             }
             catch (Exception e)
             {
@@ -639,12 +644,11 @@ namespace SESAR
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
 
-                            // The loop continues after an error. The exception detail is not
-                            // included in this log entry.
-                            LogHelper.WriteVerbose(instance, "Problem with webhook", true, true, MessengingLogRequestType.BOTH, 0);
+                            // The loop continues after an error, logged with its detail.
+                            LogHelper.WriteVerbose(instance, "Problem with webhook " + e.ToString(), true, true, MessengingLogRequestType.BOTH, 0);
                         }
 
                         // The delay for this loop is not in a finally block. It still always runs,

@@ -207,7 +207,7 @@ namespace SESAR
                             {
                                 foreach (var instance in _updateCheckList)
                                 {
-                                    LogHelper.WriteVerbose(instance, "Unable to update the service " + ex.ToString() + " - we restart the service", true, true, MessengingLogRequestType.Error, (int)EventIDSESAR.UpdateSESAR, true, EventLogEntryType.Information);
+                                    LogHelper.WriteVerbose(instance, "Unable to update the service " + ex.ToString() + " - we restart the service", true, true, MessengingLogRequestType.Error, (int)EventIDSESAR.UpdateSESAR, true, EventLogEntryType.Error);
                                 }
                             }
 

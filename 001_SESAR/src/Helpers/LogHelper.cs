@@ -153,6 +153,7 @@ namespace SESAR.Helpers
         {
             // if switching from one month to another, positionning a new trace
             currentMonth = DateTime.Now.Month;
+            Trace.Listeners[0].Dispose();
             Trace.Listeners[0] = new TextWriterTraceListener(string.Format("{0}\\Trace_{1}-{2}.log", AppDomain.CurrentDomain.BaseDirectory, DateTime.Now.Year, currentMonth));
         }
     }
