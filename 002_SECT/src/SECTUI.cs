@@ -102,9 +102,9 @@ namespace SECT
                 if (this.txtPath.Text != null && File.Exists(Path.Combine(this.txtPath.Text, "key.sek")))
                 {
                     
-                    // The private key in txtPKCS is always base64-decoded here, unlike the decrypt
-                    // path below. key.sek holds base64 RSA ciphertext of a JSON Keys object.
-                    SecureExchangesSDK.Models.Transport.Keys keys = CryptoHelper.DecryptRSAContentToString(Encoding.UTF8.GetString(Convert.FromBase64String(this.txtPKCS.Text)), 
+                    // The private key in txtPKCS is raw XML or base64, as in the decrypt path below.
+                    // key.sek holds base64 RSA ciphertext of a JSON Keys object.
+                    SecureExchangesSDK.Models.Transport.Keys keys = CryptoHelper.DecryptRSAContentToString((this.txtPKCS.Text.StartsWith("<RSAKey") ? this.txtPKCS.Text : Encoding.UTF8.GetString(Convert.FromBase64String(this.txtPKCS.Text))), 
                         Convert.FromBase64String(File.ReadAllText(Path.Combine(this.txtPath.Text, "key.sek"))),
                         true)
                         .DeserializeFromJson<SecureExchangesSDK.Models.Transport.Keys>();

@@ -107,13 +107,17 @@ namespace SESAR.Tests
                 Assert.Equal("hello rsa", Get("txtResult"));
                 Assert.Equal(before, Snapshot(dir));
 
-                // PKCS with key.sek: the folder's .secf files are decrypted with the key it wraps
-                RunSect("-p", dir, "-k", keys.Base64Key, "-i", keys.Base64IV, "-m", "encrypt");
-                WriteKeySek(dir, keys);
-                Set("txtToProcess", "");
-                Click("tabPage1", "btnProcess");
-                File.Delete(Path.Combine(dir, "key.sek"));
-                Assert.Equal(before, Snapshot(dir));
+                // PKCS with key.sek: the folder's .secf files are decrypted with the key it wraps,
+                // the private key given in Base64 or as XML
+                foreach (string privateKey in new[] { B64(PrivateKey.Value), PrivateKey.Value })
+                {
+                    RunSect("-p", dir, "-k", keys.Base64Key, "-i", keys.Base64IV, "-m", "encrypt");
+                    WriteKeySek(dir, keys);
+                    Set("txtPKCS", privateKey, "txtToProcess", "");
+                    Click("tabPage1", "btnProcess");
+                    File.Delete(Path.Combine(dir, "key.sek"));
+                    Assert.Equal(before, Snapshot(dir));
+                }
             });
         }
 
