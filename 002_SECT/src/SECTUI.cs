@@ -98,36 +98,44 @@ namespace SECT
             // they stay null and the folder step below falls through to the RSA branch.
             if (this.tabMode.SelectedTab == tabPKCS)
             {
-                // This code added to retrieve key and iv encrypted in the file key.sek
-                if (this.txtPath.Text != null && File.Exists(Path.Combine(this.txtPath.Text, "key.sek")))
+                try
                 {
+                    // This code added to retrieve key and iv encrypted in the file key.sek
+                    if (this.txtPath.Text != null && File.Exists(Path.Combine(this.txtPath.Text, "key.sek")))
+                    {
                     
-                    // The private key in txtPKCS is raw XML or base64, as in the decrypt path below.
-                    // key.sek holds base64 RSA ciphertext of a JSON Keys object.
-                    SecureExchangesSDK.Models.Transport.Keys keys = CryptoHelper.DecryptRSAContentToString((this.txtPKCS.Text.StartsWith("<RSAKey") ? this.txtPKCS.Text : Encoding.UTF8.GetString(Convert.FromBase64String(this.txtPKCS.Text))), 
-                        Convert.FromBase64String(File.ReadAllText(Path.Combine(this.txtPath.Text, "key.sek"))),
-                        true)
-                        .DeserializeFromJson<SecureExchangesSDK.Models.Transport.Keys>();
-                    // Keys carries the iv and key as base64 strings, so both are decoded back to
-                    // raw bytes.
-                    iv = Convert.FromBase64String(keys.Base64IV);
-                    key = Convert.FromBase64String(keys.Base64Key);
+                        // The private key in txtPKCS is raw XML or base64, as in the decrypt path below.
+                        // key.sek holds base64 RSA ciphertext of a JSON Keys object.
+                        SecureExchangesSDK.Models.Transport.Keys keys = CryptoHelper.DecryptRSAContentToString((this.txtPKCS.Text.StartsWith("<RSAKey") ? this.txtPKCS.Text : Encoding.UTF8.GetString(Convert.FromBase64String(this.txtPKCS.Text))), 
+                            Convert.FromBase64String(File.ReadAllText(Path.Combine(this.txtPath.Text, "key.sek"))),
+                            true)
+                            .DeserializeFromJson<SecureExchangesSDK.Models.Transport.Keys>();
+                        // Keys carries the iv and key as base64 strings, so both are decoded back to
+                        // raw bytes.
+                        iv = Convert.FromBase64String(keys.Base64IV);
+                        key = Convert.FromBase64String(keys.Base64Key);
+                    }
+                    if (!string.IsNullOrEmpty(this.txtToProcess.Text))
+                    {
+                        if (this.rdioDecrypt.Checked)
+                        {
+                            // Accepts either the raw XML key, recognised by its "<RSAKey" prefix, or
+                            // the same XML encoded as base64.
+                            string pkcskey = (this.txtPKCS.Text.StartsWith("<RSAKey") ? this.txtPKCS.Text : Encoding.UTF8.GetString(Convert.FromBase64String(this.txtPKCS.Text)));
+                            this.txtResult.Text = CryptoHelper.DecryptRSAContentToString(pkcskey, Convert.FromBase64String(this.txtToProcess.Text), true);
+                        }
+                        else
+                        {
+                            // The ciphertext is shown as base64 so it can be pasted back into the
+                            // decrypt path, which base64-decodes its input.
+                            this.txtResult.Text = Convert.ToBase64String(CryptoHelper.EncryptRSAContent(SerializationHelper.DeserializeTextFromBase64(this.txtPKCS.Text), Encoding.UTF8.GetBytes(this.txtToProcess.Text), true));
+                        }
+                    }
                 }
-                if (!string.IsNullOrEmpty(this.txtToProcess.Text))
+                catch (Exception ex)
                 {
-                    if (this.rdioDecrypt.Checked)
-                    {
-                        // Accepts either the raw XML key, recognised by its "<RSAKey" prefix, or
-                        // the same XML encoded as base64.
-                        string pkcskey = (this.txtPKCS.Text.StartsWith("<RSAKey") ? this.txtPKCS.Text : Encoding.UTF8.GetString(Convert.FromBase64String(this.txtPKCS.Text)));
-                        this.txtResult.Text = CryptoHelper.DecryptRSAContentToString(pkcskey, Convert.FromBase64String(this.txtToProcess.Text), true);
-                    }
-                    else
-                    {
-                        // The ciphertext is shown as base64 so it can be pasted back into the
-                        // decrypt path, which base64-decodes its input.
-                        this.txtResult.Text = Convert.ToBase64String(CryptoHelper.EncryptRSAContent(SerializationHelper.DeserializeTextFromBase64(this.txtPKCS.Text), Encoding.UTF8.GetBytes(this.txtToProcess.Text), true));
-                    }
+                    MessageBox.Show(ex.Message);
+                    return;
                 }
             }
             else
@@ -195,14 +203,21 @@ namespace SECT
             }
             else if (!string.IsNullOrEmpty(this.txtPath.Text) && !string.IsNullOrEmpty(this.txtPKCS.Text))
             {
-                if (this.rdioDecrypt.Checked)
+                try
                 {
-                    Program.UnEncryptSee(this.txtPath.Text, this.txtPKCS.Text);
+                    if (this.rdioDecrypt.Checked)
+                    {
+                        Program.UnEncryptSee(this.txtPath.Text, this.txtPKCS.Text);
+                    }
+                    else if (this.rdioEncrypt.Checked)
+                    {
+                        Program.EncryptSeeFile(this.txtPath.Text, this.txtPKCS.Text);
+                    } 
                 }
-                else if (this.rdioEncrypt.Checked)
+                catch (Exception ex)
                 {
-                    Program.EncryptSeeFile(this.txtPath.Text, this.txtPKCS.Text);
-                } 
+                    MessageBox.Show(ex.Message);
+                }
             }
         }
         #endregion
