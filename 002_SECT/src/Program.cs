@@ -317,7 +317,7 @@ namespace SECT
                     Console.Write("Process : " + file + ", Unencrypt : ");
                     // 2097152 is 2 × 1024 × 1024.
                     var t = s.UnEncryptSeeFile(file, Path.GetDirectoryName(file), privateKey, true, 2097152L);
-                    Console.Write("true");
+                    Console.Write(t.Result == true ? "true" : "false");
 
                     // The encrypted file is removed only after the helper reports success; a
                     // failed delete leaves both copies and processing continues.
