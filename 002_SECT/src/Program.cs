@@ -360,9 +360,8 @@ namespace SECT
                         string fileName = Path.GetFileName(file);
 
                         Console.Write("Process : " + file + ", Unencrypt : ");
-                        // Replace strips every ".secf" in the path, so "a.txt.secf" becomes
-                        // "a.txt".
-                        output = file.Replace(".secf", "");
+                        // Only the trailing ".secf" is removed, so "a.txt.secf" becomes "a.txt".
+                        output = Path.ChangeExtension(file, null);
                         CryptoHelper.DecryptFile(file, output, key, iv);
                         Console.Write("true");
 
