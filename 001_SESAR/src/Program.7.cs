@@ -155,7 +155,7 @@ namespace SESAR
                                     AddSotreManifestEntries(instance, manifest, Path.GetDirectoryName(manifestFile));
                                 }
                             }
-                            catch { }
+                            catch (JsonException) { }
 
                             // If the older format also fails to parse, the outer catch counts an
                             // error and the manifest is not counted.
