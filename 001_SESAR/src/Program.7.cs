@@ -639,6 +639,13 @@ namespace SESAR
                                             break;
                                     }
                                 }
+                                // Stored users no longer in any plan group are removed, so the
+                                // next run compares against the directory as it is now.
+                                Exception removeEx = planUserManager.RemoveOtherPlanUsers(planUsers);
+                                if (removeEx != null)
+                                {
+                                    ManageDBException(instance, removeEx, "Users no longer in the plan groups were not removed from the local DB. ");
+                                }
                             }
                             else
                             {

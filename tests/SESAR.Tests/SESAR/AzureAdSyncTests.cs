@@ -24,7 +24,7 @@ namespace SESAR.Tests
             base.Dispose();
         }
 
-        /// <summary>The Graph stand-in's directory: main group "SESAR users" with the plan groups pro and eco; ana is in eco or pro.</summary>
+        /// <summary>The Graph stand-in's directory: main group "SESAR users" with the plan groups pro and eco; ana is in eco, pro or neither.</summary>
         private static void WriteDirectory(string anaGroup)
         {
             var groups = new[]
@@ -89,7 +89,8 @@ namespace SESAR.Tests
             Assert.Equal("COMPLET2100", TakeContacts(instance)["ana@example.com"]);
         }
 
-        // In DB mode the plan users are kept in the database.
+        // In DB mode the plan users are kept in the database; a user who left the plan groups is removed
+        // from it, so the sync after next imports nothing again.
         [Fact]
         public void PlanUsersAreKeptInTheDatabase()
         {
@@ -101,6 +102,12 @@ namespace SESAR.Tests
 
                 Assert.Equal("DEBASE", new PlanUserManager(instance).GetAllPlanUsers(out _).Single(u => u.User.Mail == "ana@example.com").PlanId);
                 Assert.False(File.Exists(_planUsersFiles[0]));
+
+                WriteDirectory(null);
+                Call("SyncActiveDirectory", instance);
+                Assert.Equal(2, TakeContacts(instance).Count);
+                Call("SyncActiveDirectory", instance);
+                Assert.Null(TakeContacts(instance));
             }
         }
     }

@@ -53,6 +53,21 @@ namespace SESARCore.Manager
             }
         }
 
+        /// <summary>Removes the stored users whose mail (case ignored) is none of the given users'.</summary>
+        public Exception RemoveOtherPlanUsers(List<PlanUser> users)
+        {
+            try
+            {
+                List<string> keys = users.ConvertAll(u => u.User?.Mail?.ToLowerInvariant());
+                Collection<PlanUserDBObj>(CollectionName).DeleteMany(u => u.ConfigName == ConfigName && !keys.Contains(u.Mail));
+                return null;
+            }
+            catch (Exception ex)
+            {
+                return ex;
+            }
+        }
+
         /// <summary>Every stored user (an empty list when there is none).</summary>
         public List<PlanUser> GetAllPlanUsers(out Exception error)
         {
