@@ -276,8 +276,8 @@ namespace SESAR
                     {
                         directoryObjects.AddRange(groupMembers.CurrentPage);
                         // Members arrive in pages; each NextPageRequest is followed until none is
-                        // left. A failed page is logged and the loop goes on with the pages
-                        // already gathered.
+                        // left. A failed page is logged and ends the paging, and the pages already
+                        // gathered are kept.
                         while (groupMembers != null && groupMembers.NextPageRequest != null)
                         {
                             try
@@ -291,6 +291,7 @@ namespace SESAR
                             catch (Exception ex)
                             {
                                 LogHelper.WriteVerbose(instance, "Unable to retreive some page " + ex.ToString(), false);
+                                break;
                             }
                         }
                     }
@@ -324,7 +325,7 @@ namespace SESAR
                         // at most once per top-level group.
                         if (!navGroups.Contains(currentGroup.Id))
                         {
-                            var groupUsers = await GetUsersOfAzureGroup(instance, graphClient, currentGroup, navGroups, ++counter);
+                            var groupUsers = await GetUsersOfAzureGroup(instance, graphClient, currentGroup, navGroups, counter + 1);
                             if (groupUsers != null && groupUsers.Count > 0)
                             {
                                 users.AddRange(groupUsers);

@@ -1,6 +1,6 @@
 // Stand-in for the Azure AD directory that Microsoft Graph reads: a JSON file named by the appSetting
 // "GraphDirectoryFile" (a relative path is taken from the folder of the running program). Shape:
-// { "pageSize": 2, "groups": [ { "id", "displayName", "members": [ ids of users and groups ] } ],
+// { "pageSize": 2, "groups": [ { "id", "displayName", "members": [ ids of users and groups ], "nextPagesFail" } ],
 //   "users": [ { "id", "displayName", "givenName", "surname", "mail", "userPrincipalName", "mobilePhone",
 //                "postalCode", "country", "mailboxSettings": { "timeZone" } } ] }
 using Newtonsoft.Json;
@@ -78,6 +78,11 @@ namespace Microsoft.Graph
         public string Id { get; set; }
         public string DisplayName { get; set; }
         public List<string> Members { get; set; } = new List<string>();
+
+        /// <summary>
+        /// The pages of members after the first cannot be fetched, as when the directory stops answering.
+        /// </summary>
+        public bool NextPagesFail { get; set; }
 
         public Group ToGroup()
         {

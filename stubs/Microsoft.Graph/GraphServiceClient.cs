@@ -126,7 +126,10 @@ namespace Microsoft.Graph
         public CollectionRequest<DirectoryObject> Request()
         {
             var data = _client.Data;
-            return new CollectionRequest<DirectoryObject>(data.GetMembers(_groupId), 0, data.PageSize);
+            return new CollectionRequest<DirectoryObject>(data.GetMembers(_groupId), 0, data.PageSize)
+            {
+                NextPagesFail = data.Groups.First(g => g.Id == _groupId).NextPagesFail
+            };
         }
     }
 
@@ -146,13 +149,19 @@ namespace Microsoft.Graph
             _pageSize = pageSize;
         }
 
+        internal bool NextPagesFail { get; set; }
+
         public Task<CollectionPage<T>> GetAsync()
         {
+            if (NextPagesFail && _start > 0)
+            {
+                return Task.FromException<CollectionPage<T>>(new System.Net.WebException("The directory cannot be reached"));
+            }
             var page = _items.Skip(_start).Take(_pageSize).ToList();
             CollectionRequest<T> next = null;
             if (_start + _pageSize < _items.Count)
             {
-                next = new CollectionRequest<T>(_items, _start + _pageSize, _pageSize);
+                next = new CollectionRequest<T>(_items, _start + _pageSize, _pageSize) { NextPagesFail = NextPagesFail };
             }
             return Task.FromResult(new CollectionPage<T>(page, next));
         }

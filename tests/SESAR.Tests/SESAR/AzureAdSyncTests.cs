@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SESAR.Tests
@@ -109,6 +110,28 @@ namespace SESAR.Tests
                 Call("SyncActiveDirectory", instance);
                 Assert.Null(TakeContacts(instance));
             }
+        }
+
+        // Nested groups are capped by depth, not by number: all 17 subgroups of pro are read. A page of
+        // members that cannot be fetched ends that group's paging (u17 on eco's second page is left out).
+        [Fact]
+        public void EverySubgroupIsReadAndAFailedPageEndsTheGroup()
+        {
+            var subgroups = Enumerable.Range(0, 17).Select(i => new { id = "g" + i, displayName = "G", members = new[] { "u" + i } });
+            var groups = new object[]
+            {
+                new { id = "main", displayName = "SESAR users", members = new[] { "pro", "eco" } },
+                new { id = "pro", displayName = "Pro", members = subgroups.Select(g => g.id) },
+                new { id = "eco", displayName = "eco", members = new[] { "u0", "u1", "u17" }, nextPagesFail = true }
+            }.Concat(subgroups);
+            var users = Enumerable.Range(0, 18).Select(i => new { id = "u" + i, mail = "u" + i + "@example.com" });
+            File.WriteAllText(DirectoryFile, JsonConvert.SerializeObject(new { pageSize = 2, groups, users }));
+            SESARConfig instance = NewAdInstance();
+
+            Assert.True(Task.Run(() => Call("SyncActiveDirectory", instance)).Wait(60000), "the sync did not end");
+            Dictionary<string, string> contacts = TakeContacts(instance);
+            Assert.Equal(17, contacts.Count);
+            Assert.False(contacts.ContainsKey("u17@example.com"));
         }
     }
 }
