@@ -256,13 +256,14 @@ namespace SESAR
 
             try
             {
-                seeHelper.UnEncryptSeeFile(seeFilePath, directoryPath, instance.XmlPrivateFilesKey);
+                seeHelper.UnEncryptSeeFile(seeFilePath, directoryPath, instance.XmlPrivateFilesKey).Wait();
                 using (FileStream fsTemp = new FileStream(emailSentFile, FileMode.Open))
                 using (MemoryStream encryptedMemoryStream = new MemoryStream())
                 {
-                    // The plain content is re-encrypted into memory with the database key before
-                    // the temporary file is deleted.
+                    // The plain content is re-encrypted into memory with the database key, and the
+                    // temporary file closed, before it is deleted.
                     CryptoHelper.EncryptStream(fsTemp, encryptedMemoryStream, instance.DBKey, fileIV);
+                    fsTemp.Close();
 
                     //Delete temporary file
                     if (File.Exists(emailSentFile))
@@ -332,6 +333,7 @@ namespace SESAR
                 using (MemoryStream encryptedMemoryStream = new MemoryStream())
                 {
                     CryptoHelper.EncryptStream(fsTemp, encryptedMemoryStream, instance.DBKey, fileIV);
+                    fsTemp.Close();
 
                     // A failure to remove the temporary directory is only logged. The re-encrypted
                     // bytes are still returned.
