@@ -252,7 +252,7 @@ namespace SESAR
             string directoryPath = Path.GetDirectoryName(seeFilePath);
             // The plain file is expected beside the .see file under the same name without ".see".
             // It is a temporary file and is deleted on success and on failure.
-            string emailSentFile = seeFilePath.Replace(".see", "");
+            string emailSentFile = Path.Combine(directoryPath, Path.GetFileName(seeFilePath).Replace(".see", ""));
 
             try
             {

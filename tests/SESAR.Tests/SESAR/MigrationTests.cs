@@ -74,7 +74,7 @@ namespace SESAR.Tests
         }
 
         // The migration job: the messages of the store folder (plain with a file in a subfolder, .secf
-        // with the instance key or with the folder's key.sek, .see) and the folder named in
+        // with the instance key or with the folder's key.sek, .see in a folder whose name holds ".see") and the folder named in
         // FallbackDirectory go into the database, and the migration status is complete.
         [Fact]
         public void StoreFolderAndFallbackFoldersGoIntoTheDatabase()
@@ -96,8 +96,8 @@ namespace SESAR.Tests
             EncryptSecf(Path.Combine(store, "sek"), folderKeys.Key, folderKeys.IV);
             byte[] wrapped = CryptoHelper.EncryptRSAContent(CryptoHelper.GetPublicKeyFromPrivateKey(filesKey), Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(folderKeys)), true);
             File.WriteAllText(Path.Combine(store, "sek", "key.sek"), Convert.ToBase64String(wrapped));
-            string see = WriteMessage(Path.Combine(store, "see"), "see");
-            EncryptSee(Path.Combine(store, "see"), CryptoHelper.GetPublicKeyFromPrivateKey(filesKey));
+            string see = WriteMessage(Path.Combine(store, "j.seely"), "see");
+            EncryptSee(Path.Combine(store, "j.seely"), CryptoHelper.GetPublicKeyFromPrivateKey(filesKey));
             string fallbackFolder = Path.Combine(WorkPath, "fallback-message");
             string fallback = WriteMessage(fallbackFolder, "fallback");
             Directory.CreateDirectory(instance.FallbackDirectory);
@@ -110,7 +110,7 @@ namespace SESAR.Tests
             Assert.True(IsMigrated(instance, Path.Combine(store, "plain"), "content of sub"));
             Assert.True(IsMigrated(instance, Path.Combine(store, "aes"), aes));
             Assert.True(IsMigrated(instance, Path.Combine(store, "sek"), sek));
-            Assert.True(IsMigrated(instance, Path.Combine(store, "see"), see));
+            Assert.True(IsMigrated(instance, Path.Combine(store, "j.seely"), see));
             Assert.True(IsMigrated(instance, fallbackFolder, fallback));
             Assert.False(File.Exists(marker));
             Assert.True(new MigrationStatusManager(instance).GetMigrationStatus(out _).MigrationComplete);
