@@ -500,6 +500,11 @@ namespace SESAR
                 if (files.Count() > 0)
                 {
                     SecureExchangesSDK.Models.Answer.SendMessageAnswer response = PerformSESend(instance, files);
+                    // A failed send is logged by PerformSESend; the files stay for the next cycle.
+                    if (response == null)
+                    {
+                        return;
+                    }
 
                     var callBackObject = new CallBackObject
                     {
@@ -515,29 +520,6 @@ namespace SESAR
                         CallBackObject = CryptoHelper.EncryptStringToB64(JsonConvert.SerializeObject(callBackObject), instance.Key, instance.Iv),
                         HashKey = instance.HashKey
                     };
-
-                    //Deleting file in send directory
-                    foreach (var file in files)
-                    {
-                        // Local files are deleted once the send call has returned. Delete errors
-                        // are swallowed so that one locked file does not stop the rest.
-                        try
-                        {
-                            File.Delete(file);
-                            string directory = Path.GetDirectoryName(file);
-
-                            // Only the file's immediate parent is removed, and only when it is
-                            // empty. The send root itself is never deleted.
-                            if (string.Compare(directory, instance.PathSendFolder, true) != 0)
-                            {
-                                if (Directory.GetFiles(directory).Length == 0 && Directory.GetDirectories(directory).Length == 0)
-                                {
-                                    Directory.Delete(directory);
-                                }
-                            }
-                        }
-                        catch { }
-                    }
 
                     string message = JsonConvert.SerializeObject(crypted);
 
@@ -556,7 +538,37 @@ namespace SESAR
                         }
                     };
 
-                    MessengingHelper.CreateMessenging(args);
+                    // The local files are deleted only once the messenging that refers to the sent
+                    // message exists; else they stay in the send folder for the next cycle.
+                    var created = MessengingHelper.CreateMessenging(args);
+                    if (created.Status != (int)HttpStatusCode.OK)
+                    {
+                        SESAR.Helpers.LogHelper.WriteVerbose(instance, $"Unable to create the messenging serial is : {instance.Serial} {created.Status} and {created.Data}", verboseDebug: true, isErrorLog: true, messengingLogrequestType: MessengingLogRequestType.SendEmail);
+                        return;
+                    }
+
+                    //Deleting file in send directory
+                    foreach (var file in files)
+                    {
+                        // Delete errors are swallowed so that one locked file does not stop the
+                        // rest.
+                        try
+                        {
+                            File.Delete(file);
+                            string directory = Path.GetDirectoryName(file);
+
+                            // Only the file's immediate parent is removed, and only when it is
+                            // empty. The send root itself is never deleted.
+                            if (string.Compare(directory, instance.PathSendFolder, true) != 0)
+                            {
+                                if (Directory.GetFiles(directory).Length == 0 && Directory.GetDirectories(directory).Length == 0)
+                                {
+                                    Directory.Delete(directory);
+                                }
+                            }
+                        }
+                        catch { }
+                    }
                 }
             }
         }

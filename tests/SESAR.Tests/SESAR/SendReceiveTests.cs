@@ -55,6 +55,20 @@ namespace SESAR.Tests
             Assert.Equal(new[] { "a.txt.secf", "b.txt.secf" }, manifest.FilesLocation.Select(f => f.FileName).OrderBy(n => n));
         }
 
+        // When the server cannot keep the messenging of a sent message (here its messengings folder is a
+        // file), the files stay in the send folder.
+        [Fact]
+        public void FilesStayWhenTheMessengingCannotBeCreated()
+        {
+            SESARConfig instance = NewInstance("nomessenging", SEMessengingMode.Send);
+            WriteSendFiles(instance);
+            File.WriteAllText(Path.Combine(StorePath, "messengings"), "");
+
+            RunOnce(instance, SESARProcessExecution.SYNC);
+
+            Assert.Equal("content of b", File.ReadAllText(Path.Combine(instance.PathSendFolder, "sub", "b.txt")));
+        }
+
         // Receive job, files mode: one SendAndReceived instance gets its own message back, the files at the
         // sender's relative paths with manifest.json and EmailSent.html, its tracking ID indexed.
         [Fact]
