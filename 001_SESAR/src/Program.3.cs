@@ -459,9 +459,8 @@ namespace SESAR
                 {
                     instance.WriteVerbose("Start encrypting file: " + file);
                     var fileName = Path.GetFileName(file);
-                    // Replace swaps every occurrence of the file name in the full path, so a
-                    // folder with the same name would also be changed.
-                    encryptedFile = file.Replace(fileName, fileName + ".secf");
+                    // The encrypted copy is written beside the file, under its name plus ".secf".
+                    encryptedFile = Path.Combine(Path.GetDirectoryName(file), fileName + ".secf");
                     CryptoHelper.EncryptFile(file, encryptedFile, instance.FileCryptedKey, instance.FileCryptedIv);
                     File.Delete(file);
                 }
