@@ -87,8 +87,8 @@ namespace SESAR
                     // with the same subject never land in the same folder.
                     int req = 0;
 
-                    // Running total of the zip sizes not yet sent; ZipFilesForRestore resets it to
-                    // 0 each time it sends a batch.
+                    // Running total of the zip sizes not yet sent; ZipFilesForRestore restarts it
+                    // from the new zip's size each time it sends a batch.
                     long sizeOfRestoreRequest = 0;
                     foreach (var element in item)
                     {
@@ -442,14 +442,14 @@ namespace SESAR
             size += info.Length;
             // Si la taille du restore request dépasse maximum du serveur SMTP, on envoi les fichiers en pièces jointes
             // la taille maximum pour l'instant a été fixé à 2.5GB bien que le serveur SMTP permette 3GB
-            if (size > _maxRestoreSize)
+            if (size > _maxRestoreSize && files.Any())
             {
                 // Once the total exceeds the limit, the zips gathered so far are sent without the
-                // new one, which then starts the next batch; a single zip larger than the limit is
-                // still added and sent later.
+                // new one, which then starts the next batch and its total; a single zip larger than
+                // the limit is still added and sent later.
                 SendRestoreRequest(instance, files, recipient, "Restore request", "Thank you!", trackingIDList);
                 files = new List<string>();
-                size = 0;
+                size = info.Length;
             }
             files.Add(FileName);
         }

@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Enum;
 using SecureExchangesSDK.Models.Messenging;
+using SecureExchangesSDK.Models.Transport;
 using SESAR.Config;
 using SESARCore.Models.Data;
 using System;
@@ -146,6 +147,26 @@ namespace SESAR.Tests
                 Assert.Equal("FailedMessageNotFound", result.notFound);
                 Assert.Equal(new[] { "EmailSent.html", "a.txt", "manifest.json" }, result.entries);
             }
+        }
+
+        // A restore above the size limit (2.5 GB, here the running total starts at it): a first zip
+        // is not preceded by an empty send, and the zip that starts the next batch counts in its total.
+        [Fact]
+        public void ZipsAboveTheSizeLimitAreSentInBatches()
+        {
+            SESARConfig instance = NewInstance("batches");
+            File.WriteAllText(Path.Combine(instance.PathSendFolder, "a.txt"), "alpha");
+            object[] args = { instance, null, instance.PathSendFolder, "Stored", new RecipientInfo { Email = "asker@example.com" }, new List<RestoreRequestTrackingIDStatus>(), 2684354560L, new List<string>() };
+            foreach (string batch in new[] { "1", "2" })
+            {
+                args[1] = Directory.CreateDirectory(Path.Combine(WorkPath, batch)).FullName;
+                Call("ZipFilesForRestore", args);
+            }
+
+            string zip = ((List<string>)args[7]).Single();
+            Assert.Equal(Path.Combine(WorkPath, "2", "Stored.zip"), zip);
+            Assert.Equal(new FileInfo(zip).Length, (long)args[6]);
+            Assert.Single(Stored.Sent("Restore request").Single()["Files"]);
         }
     }
 }
