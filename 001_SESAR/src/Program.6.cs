@@ -446,8 +446,9 @@ namespace SESAR
             {
                 // Once the total exceeds the limit, the zips gathered so far are sent without the
                 // new one, which then starts the next batch and its total; a single zip larger than
-                // the limit is still added and sent later.
-                SendRestoreRequest(instance, files, recipient, "Restore request", "Thank you!", trackingIDList);
+                // the limit is still added and sent later. The new zip's message, the last of the
+                // list, keeps its status until its own batch is sent.
+                SendRestoreRequest(instance, files, recipient, "Restore request", "Thank you!", trackingIDList.GetRange(0, trackingIDList.Count - 1));
                 files = new List<string>();
                 size = info.Length;
             }

@@ -150,15 +150,18 @@ namespace SESAR.Tests
         }
 
         // A restore above the size limit (2.5 GB, here the running total starts at it): a first zip
-        // is not preceded by an empty send, and the zip that starts the next batch counts in its total.
+        // is not preceded by an empty send, the zip that starts the next batch counts in its total and
+        // its message is not reported as sent with the batch before.
         [Fact]
         public void ZipsAboveTheSizeLimitAreSentInBatches()
         {
             SESARConfig instance = NewInstance("batches");
             File.WriteAllText(Path.Combine(instance.PathSendFolder, "a.txt"), "alpha");
-            object[] args = { instance, null, instance.PathSendFolder, "Stored", new RecipientInfo { Email = "asker@example.com" }, new List<RestoreRequestTrackingIDStatus>(), 2684354560L, new List<string>() };
+            var statuses = new List<RestoreRequestTrackingIDStatus>();
+            object[] args = { instance, null, instance.PathSendFolder, "Stored", new RecipientInfo { Email = "asker@example.com" }, statuses, 2684354560L, new List<string>() };
             foreach (string batch in new[] { "1", "2" })
             {
+                statuses.Add(new RestoreRequestTrackingIDStatus { Status = RestoreRequestStatus.Pending });
                 args[1] = Directory.CreateDirectory(Path.Combine(WorkPath, batch)).FullName;
                 Call("ZipFilesForRestore", args);
             }
@@ -167,6 +170,7 @@ namespace SESAR.Tests
             Assert.Equal(Path.Combine(WorkPath, "2", "Stored.zip"), zip);
             Assert.Equal(new FileInfo(zip).Length, (long)args[6]);
             Assert.Single(Stored.Sent("Restore request").Single()["Files"]);
+            Assert.Equal(new[] { "Success", "Pending" }, statuses.Select(s => s.Status.ToString()));
         }
     }
 }
