@@ -145,7 +145,6 @@ namespace SESAR
                                 {
                                     if (instance.IndexEntries.Entries.TryGetValue(resendSignatureManifestRequest.TrackingID, out sesarMessageDirectoryPath))
                                     {
-                                        restoredMessageRecipientList.Add(new RecipientInfo() { Email = string.Format("{0}@secureexchanges.com", Guid.Empty) });
                                         var manifestFile = Directory.GetFiles(sesarMessageDirectoryPath).ToList().FirstOrDefault(item => { return Path.GetFileName(item) == _manifestFileName; });
                                         if (manifestFile == null)
                                         {
