@@ -167,9 +167,10 @@ namespace SESAR
                                         }
                                         Exception finaliserException = null;
                                         // This call replaces tempProcessDirectory with the
-                                        // directory it returns. From here on, every cleanup call
-                                        // deletes that returned directory, not the one created at
-                                        // the start of this request.
+                                        // directory it returns, so the one created at the start of
+                                        // this request is deleted first. From here on, every
+                                        // cleanup call deletes that returned directory.
+                                        DeleteResendTempDirectory(instance, tempProcessDirectory);
                                         if (!UnencryptFilesAndMoveTotemporaryDirectory(instance, Path.GetDirectoryName(manifestFile), storeManifest.FilesLocation, out tempProcessDirectory, out finaliserException))
                                         {
                                             if (finaliserException != null)
