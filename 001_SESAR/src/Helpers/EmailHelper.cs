@@ -10,7 +10,10 @@ using SecureExchangesSDK.Models.Args;
 using System.Globalization;
 using System.Web;
 using System.Web.UI;
-using Ganss.Xss;
+using HtmlAgilityPack;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SESAR.Helpers
 {
@@ -28,6 +31,38 @@ namespace SESAR.Helpers
         }
 
         /// <summary>
+        /// Tags kept from a received message body; any other element is removed with its content.
+        /// </summary>
+        private static readonly HashSet<string> _safeTags = new HashSet<string>(("#text a abbr b big blockquote body br caption center cite code col colgroup dd del div dl dt em font " +
+            "h1 h2 h3 h4 h5 h6 hr i img ins li ol p pre q s small span strike strong sub sup table tbody td tfoot th thead tr tt u ul").Split(' '));
+
+        /// <summary>
+        /// Keeps only the safe tags of a received message body, without event handlers or script URLs.
+        /// </summary>
+        private static string RemoveActiveContent(string html)
+        {
+            HtmlDocument document = new HtmlDocument();
+            document.LoadHtml(html ?? string.Empty);
+            foreach (HtmlNode node in document.DocumentNode.Descendants().ToList())
+            {
+                if (!_safeTags.Contains(node.Name))
+                {
+                    node.Remove();
+                    continue;
+                }
+                foreach (HtmlAttribute attribute in node.Attributes.ToList())
+                {
+                    string value = Regex.Replace(HtmlEntity.DeEntitize(attribute.Value ?? string.Empty), @"\s", string.Empty).ToLowerInvariant();
+                    if (attribute.Name.StartsWith("on", StringComparison.OrdinalIgnoreCase) || value.Contains("javascript:") || value.Contains("vbscript:") || value.Contains("expression("))
+                    {
+                        attribute.Remove();
+                    }
+                }
+            }
+            return document.DocumentNode.OuterHtml;
+        }
+
+        /// <summary>
         /// Cria o conteúdo do eml
         /// </summary>
         /// <param name="response">mensagem no formato api</param>
@@ -37,9 +72,9 @@ namespace SESAR.Helpers
         {
             string content = response.Message;
 
-            // The decoded message comes from outside senders: what the tag list leaves goes through a sanitizer,
-            // which keeps only safe tags and attributes (no event handlers, scripts or active content).
-            string htmlMessage = new HtmlSanitizer().Sanitize(HtmlHelper.RemoveUnwantedTag(
+            // The decoded message comes from outside senders: what the tag list leaves keeps only safe tags,
+            // without event handlers or script URLs.
+            string htmlMessage = RemoveActiveContent(HtmlHelper.RemoveUnwantedTag(
                               System.Net.WebUtility.HtmlDecode(content),
                               new[] { "iframe", "style", "html", "link", "script", "head", "frameset", "frame" }
                               ));
