@@ -98,9 +98,10 @@ namespace SESAR.Helpers
 
                 stringBuilder.Append(CreateHeaderLine("Date", offsetAsString));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // The header lines written so far are kept; the error that stopped them is logged.
+                instance.WriteVerbose("Unable to write the header lines of the message " + response.MessageId + " : " + ex.ToString());
             }
 
             return stringBuilder.ToString()
