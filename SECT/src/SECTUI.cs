@@ -19,7 +19,7 @@ namespace SECT
     public class SECTUI : Form
     {
         private IContainer components;
-        private FolderBrowserDialog Directory;
+        private FolderBrowserDialog folderBrowserDialog;
         private TabControl tabControl1;
         private TabPage tabPage1;
         private Label lblStatus;
@@ -78,11 +78,11 @@ namespace SECT
             // Opens the dialog at the folder already typed, if any.
             if (!string.IsNullOrEmpty(this.txtPath.Text))
             {
-                this.Directory.SelectedPath = this.txtPath.Text;
+                this.folderBrowserDialog.SelectedPath = this.txtPath.Text;
             }
-            if (Directory.ShowDialog() == DialogResult.OK)
+            if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
             {
-                this.txtPath.Text = this.Directory.SelectedPath;
+                this.txtPath.Text = this.folderBrowserDialog.SelectedPath;
             }
         }
         #endregion
@@ -314,7 +314,7 @@ namespace SECT
 
         private void InitializeComponent()
         {
-            this.Directory = new FolderBrowserDialog();
+            this.folderBrowserDialog = new FolderBrowserDialog();
             this.tabControl1 = new TabControl();
             this.tabPage1 = new TabPage();
             this.label6 = new Label();
