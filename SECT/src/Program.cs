@@ -19,7 +19,7 @@ namespace SECT
         /// <summary>
         /// Base64 XML key already decoded to XML text while parsing.
         /// </summary>
-        private static string PCKS { get; set; }
+        private static string PKCS { get; set; }
 
         /// <summary>
         /// Write help indications about the exe parameters
@@ -116,7 +116,7 @@ namespace SECT
                         case "/pkcs":
                             try
                             {
-                                PCKS = SerializationHelper.DeserializeStringFromBase64(value);
+                                PKCS = SerializationHelper.DeserializeStringFromBase64(value);
                             }
                             catch (Exception ex)
                             {
@@ -159,7 +159,7 @@ namespace SECT
 
             // The symmetric path needs both Key and Iv; one without the other counts as missing
             // unless an RSA key is present.
-            if (string.IsNullOrEmpty(DirPath) || ((Key == null || Iv == null) && string.IsNullOrEmpty(PCKS)))
+            if (string.IsNullOrEmpty(DirPath) || ((Key == null || Iv == null) && string.IsNullOrEmpty(PKCS)))
             {
                 Console.WriteLine("Missing parameters");
                 WriteHelp();
@@ -239,9 +239,9 @@ namespace SECT
                 {
                     case "encrypt":
                         // With an RSA key the files become .see files instead of .secf files.
-                        if (!string.IsNullOrEmpty(PCKS))
+                        if (!string.IsNullOrEmpty(PKCS))
                         {
-                            EncryptSeeFile(DirPath, PCKS);
+                            EncryptSeeFile(DirPath, PKCS);
                         }
                         else
                         {
@@ -251,13 +251,13 @@ namespace SECT
                     // RSA decryption runs in two stages: .see files first, then any .secf files
                     // using the key unwrapped from key.sek.
                     case "decrypt":
-                        if (string.IsNullOrEmpty(PCKS))
+                        if (string.IsNullOrEmpty(PKCS))
                         {
                             UnEncrypt(DirPath, key, iv);
                         }
                         else
                         {
-                            UnEncryptSee(DirPath, PCKS);
+                            UnEncryptSee(DirPath, PKCS);
                             // Only the top folder is searched for the key file, unlike the
                             // recursive file scans.
                             string[] files = Directory.GetFiles(DirPath, "key.sek");
@@ -276,7 +276,7 @@ namespace SECT
                             {
                                 // key.sek holds base64 RSA-encrypted JSON carrying the base64 key
                                 // and IV for the .secf files.
-                                SecureExchangesSDK.Models.Transport.Keys transportObject = SerializationHelper.DeserializeFromJson<SecureExchangesSDK.Models.Transport.Keys>(CryptoHelper.DecryptRSAContentToString(PCKS, Convert.FromBase64String(File.ReadAllText(Path.Combine(DirPath, "key.sek"))), true));
+                                SecureExchangesSDK.Models.Transport.Keys transportObject = SerializationHelper.DeserializeFromJson<SecureExchangesSDK.Models.Transport.Keys>(CryptoHelper.DecryptRSAContentToString(PKCS, Convert.FromBase64String(File.ReadAllText(Path.Combine(DirPath, "key.sek"))), true));
                                 iv = Convert.FromBase64String(transportObject.Base64IV);
                                 key = Convert.FromBase64String(transportObject.Base64Key);
                                 UnEncrypt(DirPath, key, iv);
@@ -309,11 +309,8 @@ namespace SECT
             // Searches subfolders too; each file is decrypted beside itself.
             foreach (string file in Directory.GetFiles(root, "*.see", SearchOption.AllDirectories))
             {
-                string fileName = "";
                 try
                 {
-                    fileName = Path.GetFileName(file);
-
                     Console.Write("Process : " + file + ", Unencrypt : ");
                     // 2097152 is 2 × 1024 × 1024.
                     var t = s.UnEncryptSeeFile(file, Path.GetDirectoryName(file), privateKey, true, 2097152L);
@@ -357,8 +354,6 @@ namespace SECT
                 {
                     try
                     {
-                        string fileName = Path.GetFileName(file);
-
                         Console.Write("Process : " + file + ", Unencrypt : ");
                         // Only the trailing ".secf" is removed, so "a.txt.secf" becomes "a.txt".
                         output = Path.ChangeExtension(file, null);
@@ -432,8 +427,6 @@ namespace SECT
                 {
                     try
                     {
-                        string fileName = Path.GetFileName(file);
-
                         Console.Write("Process : " + file + ", Encrypt : ");
                         // The extension is appended, so UnEncrypt recovers the name by removing
                         // ".secf".
