@@ -719,7 +719,7 @@ namespace SESAR
         /// <returns>True if everything was migrated</returns>
         public static bool ExecuteMigrationOfDirectory(SESAR.Config.SESARConfig instance, string dirPath)
         {
-            bool hasBeenCompletelyMigrated = false;
+            bool migrationFailed = false;
 
             // When the database is ignored nothing is migrated, and false tells the caller the
             // tree was not migrated.
@@ -741,7 +741,7 @@ namespace SESAR
                 foreach (string dir in directories)
                 {
                     // A failure in any subfolder keeps the flag set.
-                    hasBeenCompletelyMigrated |= !ExecuteMigrationOfDirectory(instance, dir);
+                    migrationFailed |= !ExecuteMigrationOfDirectory(instance, dir);
                 }
             }
 
@@ -876,7 +876,7 @@ namespace SESAR
                                 // Setting the flag marks the message as incomplete. The manifest
                                 // is then not saved and the folder is not deleted, but the other
                                 // files still get processed.
-                                hasBeenCompletelyMigrated = true;
+                                migrationFailed = true;
                                 continue;
                             }
 
@@ -899,7 +899,7 @@ namespace SESAR
                                 // Once the database is switched off for this instance, the next
                                 // call to this method returns false immediately at the
                                 // IgnoreDatabase check. The message is not complete.
-                                hasBeenCompletelyMigrated = true;
+                                migrationFailed = true;
                                 break;
                             }
 
@@ -908,7 +908,7 @@ namespace SESAR
                             {
                                 LogHelper.WriteVerbose(instance, $"***** FATAL ERROR ***** Error while migrating message to DB. (directory path: {dirPath}) Error message: {ex.Message}", false, false, MessengingLogRequestType.ERROR);
                                 SESARCore.Helpers.ErrorHelper.SetIgnoreDatabase(instance, true, true);
-                                hasBeenCompletelyMigrated = true;
+                                migrationFailed = true;
                                 break;
                             }
 
@@ -927,7 +927,7 @@ namespace SESAR
                             // After any per-file error other than the two that break the loop, the
                             // loop keeps going over the remaining files. The flag then blocks the
                             // manifest save further down.
-                            hasBeenCompletelyMigrated = true;
+                            migrationFailed = true;
                         }
                         finally
                         {
@@ -940,7 +940,7 @@ namespace SESAR
 
                     // IMPORTANT :
                     // All files must be sucessfully migrated
-                    if (hasBeenCompletelyMigrated)
+                    if (migrationFailed)
                     {
                         return false;
                     }
@@ -1005,10 +1005,9 @@ namespace SESAR
                 }
             }
 
-            // The flag means "a failure happened", so the return is its negation. A folder with no
-            // files returns true when every subfolder succeeded, or when it has no subfolders at
-            // all.
-            return !hasBeenCompletelyMigrated;
+            // A folder with no files returns true when every subfolder succeeded, or when it has no
+            // subfolders at all.
+            return !migrationFailed;
         }
     }
 }
