@@ -105,12 +105,12 @@ namespace SESAR
             downloadHelper.DownloadFileError_event += (file, ex) =>
             {
                 instance.WriteVerbose("Error in download for file " + file.FileName + ", " + ex.ToString(), true, true,
-                    SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, 3, true, EventLogEntryType.Error);
+                    SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.FileDownload, true, EventLogEntryType.Error);
             };
             downloadHelper.DownloadChunkErorr_Event += (chunk, url, filename) =>
             {
                 instance.WriteVerbose(string.Format("Unable to download chunk {0} of file {1} at url {2}", chunk, filename, url), true, true,
-                    SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, 3);
+                    SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.FileDownload);
             };
             downloadHelper.DownloadFinish_event += (file) =>
             {
@@ -154,7 +154,7 @@ namespace SESAR
                             if (!IsPathInsideFolder(storePath, fullPath))
                             {
                                 instance.WriteVerbose("File location " + found.AbsolutePath + " for file " + file.FileName + " is outside the store folder " + storePath + ", file was not moved", true, true,
-                                    SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, 4, true, EventLogEntryType.Error);
+                                    SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.DownloadMessageFile, true, EventLogEntryType.Error);
                                 // Returning here leaves found unmarked, so the file counts as not
                                 // placed for this location.
                                 return;
@@ -230,7 +230,7 @@ namespace SESAR
                 }
                 catch (Exception ex)
                 {
-                    instance.WriteVerbose(ex.ToString(), true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, 4, true, EventLogEntryType.Error);
+                    instance.WriteVerbose(ex.ToString(), true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.DownloadMessageFile, true, EventLogEntryType.Error);
                     ManageDBException(instance, ex, "Error during msg synchronisation ");
                 }
             };
@@ -287,7 +287,7 @@ namespace SESAR
                     string fileListInError = string.Join(",", problemDownloadedFiles.ConvertAll(x => x.FileName).ToList());
 
                     instance.WriteVerbose("Some files did not download correctly. A new attempt will be made during the next pass. The relevant message is: subject : " + response.Subject + ". The files are " + fileListInError,
-                        true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, 3, true, EventLogEntryType.Error);
+                        true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.FileDownload, true, EventLogEntryType.Error);
                 }
             }
             return messageCompleteProcess;
@@ -346,7 +346,7 @@ namespace SESAR
                 }
                 catch (Exception ex)
                 {
-                    instance.WriteVerbose(ex.ToString(), true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, 5, notify: false);
+                    instance.WriteVerbose(ex.ToString(), true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.EncryptFileLocaly, notify: false);
                 }
             }
 

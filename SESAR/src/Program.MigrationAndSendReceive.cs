@@ -704,7 +704,7 @@ namespace SESAR
             catch (Exception ex)
             {
                 // Any failure is logged with an email request and reported as false.
-                SESAR.Helpers.LogHelper.WriteVerbose(instance, ex.ToString(), true, true, MessengingLogRequestType.SendEmail, 1);
+                SESAR.Helpers.LogHelper.WriteVerbose(instance, ex.ToString(), true, true, MessengingLogRequestType.SendEmail, (int)EventIDSESAR.PerformReceived);
             }
             finally
             {

@@ -418,11 +418,11 @@ namespace SESAR
                 }
                 // The log level follows the send status. A non-200 answer is logged as Error even
                 // though nothing was thrown.
-                LogHelper.WriteVerbose(instance, string.Format("Restore files for {0} is {1} {2}. Files list are {3}", recipient.Email, res.Status, res.Data, string.Join(",", files)), true, false, MessengingLogRequestType.Read, 10, true, entryType);
+                LogHelper.WriteVerbose(instance, string.Format("Restore files for {0} is {1} {2}. Files list are {3}", recipient.Email, res.Status, res.Data, string.Join(",", files)), true, false, MessengingLogRequestType.Read, (int)EventIDSESAR.SendRestoreRequest, true, entryType);
             }
             catch (Exception ex)
             {
-                LogHelper.WriteVerbose(instance, "Error when sending message for restore " + ex.ToString() + " Files list are " + string.Join(",", files), true, false, MessengingLogRequestType.Read, 10, true, EventLogEntryType.Error);
+                LogHelper.WriteVerbose(instance, "Error when sending message for restore " + ex.ToString() + " Files list are " + string.Join(",", files), true, false, MessengingLogRequestType.Read, (int)EventIDSESAR.SendRestoreRequest, true, EventLogEntryType.Error);
             }
             // Only entries still Pending are changed. Entries already at Success or Error keep
             // their status. A thrown send leaves res null and counts as an error.

@@ -231,7 +231,7 @@ namespace SESAR
                                 }
                                 // recipient cannot be null here because it is assigned earlier on
                                 // the first pass through the loop.
-                                LogHelper.WriteVerbose(instance, "Request made by : " + recipient.Email + " SMS number is : " + recipient.Phone + ", directory request is : " + destination, false, false, LogRequestType.Information, 9, true);
+                                LogHelper.WriteVerbose(instance, "Request made by : " + recipient.Email + " SMS number is : " + recipient.Phone + ", directory request is : " + destination, false, false, LogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true);
 
                                 if (isfileEncrypted)
                                 {
@@ -373,7 +373,7 @@ namespace SESAR
                             }
                             else //destination null
                             {
-                                LogHelper.WriteVerbose(instance, string.Format("Tracking id not found {0}", element.TrackingID), false, false, LogRequestType.Information, 9, true, EventLogEntryType.Warning);
+                                LogHelper.WriteVerbose(instance, string.Format("Tracking id not found {0}", element.TrackingID), false, false, LogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true, EventLogEntryType.Warning);
                                 restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(restoreRequest);
                                 flat_list_of_tracking_id.Add(restoreRequest);
                             }

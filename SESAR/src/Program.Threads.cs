@@ -377,11 +377,11 @@ namespace SESAR
                             }
                             catch (Exception ie)
                             {
-                                LogHelper.WriteVerbose(instance, "First exception : " + e.ToString() + ", secondException " + ie.ToString(), isInit, true, MessengingLogRequestType.BOTH, 6);
+                                LogHelper.WriteVerbose(instance, "First exception : " + e.ToString() + ", secondException " + ie.ToString(), isInit, true, MessengingLogRequestType.BOTH, (int)EventIDSESAR.Start);
                             }
                         }
-                        LogHelper.WriteVerbose(instance, e.ToString(), isInit, true, MessengingLogRequestType.BOTH, 6);
-                        LogHelper.WriteVerbose(instance, String.Format("Fatal exception {0}", instance.FatalException), isInit, true, MessengingLogRequestType.BOTH, 6);
+                        LogHelper.WriteVerbose(instance, e.ToString(), isInit, true, MessengingLogRequestType.BOTH, (int)EventIDSESAR.Start);
+                        LogHelper.WriteVerbose(instance, String.Format("Fatal exception {0}", instance.FatalException), isInit, true, MessengingLogRequestType.BOTH, (int)EventIDSESAR.Start);
 
                     }
                     finally
