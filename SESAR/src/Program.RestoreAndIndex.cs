@@ -4,6 +4,7 @@ using SecureExchangesSDK.Models.Args;
 using SecureExchangesSDK.Models.Enum;
 using SecureExchangesSDK.Models.Messenging;
 using SecureExchangesSDK.Models.Transport;
+using SecureExchangesSDK.SecureExchanges;
 using SESAR.Config;
 using SESAR.Helpers;
 using SESARCore.Helper;
@@ -21,7 +22,6 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
-using LogRequestType = SecureExchangesSDK.SecureExchanges.MessengingLogRequestType;
 
 namespace SESAR
 {
@@ -231,7 +231,7 @@ namespace SESAR
                                 }
                                 // recipient cannot be null here because it is assigned earlier on
                                 // the first pass through the loop.
-                                LogHelper.WriteVerbose(instance, "Request made by : " + recipient.Email + " SMS number is : " + recipient.Phone + ", directory request is : " + destination, false, false, LogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true);
+                                LogHelper.WriteVerbose(instance, "Request made by : " + recipient.Email + " SMS number is : " + recipient.Phone + ", directory request is : " + destination, false, false, MessengingLogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true);
 
                                 if (isfileEncrypted)
                                 {
@@ -286,7 +286,7 @@ namespace SESAR
                                                     catch (Exception ex)
                                                     {
                                                         //restoration may assume that file is encrypted with ECOS
-                                                        LogHelper.WriteVerbose(instance, "Unable to restore " + single_file + " " + ex.ToString(), true, false, LogRequestType.Error);
+                                                        LogHelper.WriteVerbose(instance, "Unable to restore " + single_file + " " + ex.ToString(), true, false, MessengingLogRequestType.Error);
                                                     }
                                                 }
                                                 //second attempt proceed with ACOS file using default settings
@@ -320,7 +320,7 @@ namespace SESAR
                                             catch (Exception ex)
                                             {
                                                 requestStatus = RestoreRequestStatus.FailedMessageRetrieved;
-                                                LogHelper.WriteVerbose(instance, "Generic restore error for " + single_file + " " + ex.ToString(), true, false, LogRequestType.Error);
+                                                LogHelper.WriteVerbose(instance, "Generic restore error for " + single_file + " " + ex.ToString(), true, false, MessengingLogRequestType.Error);
                                             }
                                         }
                                         else if (MimeHelper.IsSeeFile(single_file) && !String.IsNullOrEmpty(instance.XmlPrivateFilesKey)) //check if the msg is see
@@ -348,7 +348,7 @@ namespace SESAR
                                             catch (Exception ex)
                                             {
                                                 requestStatus = RestoreRequestStatus.FailedMessageRetrieved;
-                                                LogHelper.WriteVerbose(instance, "Unable to restore see file file " + single_file + " " + ex.ToString(), true, false, LogRequestType.Error);
+                                                LogHelper.WriteVerbose(instance, "Unable to restore see file file " + single_file + " " + ex.ToString(), true, false, MessengingLogRequestType.Error);
                                             }
                                         }
                                         else if (Path.GetFileName(single_file) == _emailSentFileName ||
@@ -373,7 +373,7 @@ namespace SESAR
                             }
                             else //destination null
                             {
-                                LogHelper.WriteVerbose(instance, string.Format("Tracking id not found {0}", element.TrackingID), false, false, LogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true, EventLogEntryType.Warning);
+                                LogHelper.WriteVerbose(instance, string.Format("Tracking id not found {0}", element.TrackingID), false, false, MessengingLogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true, EventLogEntryType.Warning);
                                 restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(restoreRequest);
                                 flat_list_of_tracking_id.Add(restoreRequest);
                             }
@@ -495,7 +495,7 @@ namespace SESAR
                     }
                     else if (instance.NbIndexFileWrintingError == _indexWriteErrorsBeforeNotice)
                     {
-                        LogHelper.WriteVerbose(instance, string.Format("Unable to write index file after {0} attempts, the entries are still kept in memory. {1}", instance.NbIndexFileWrintingError, flushError.ToString()), true, false, LogRequestType.Error, 0, true, EventLogEntryType.Warning);
+                        LogHelper.WriteVerbose(instance, string.Format("Unable to write index file after {0} attempts, the entries are still kept in memory. {1}", instance.NbIndexFileWrintingError, flushError.ToString()), true, false, MessengingLogRequestType.Error, 0, true, EventLogEntryType.Warning);
                     }
                 }
                 else if (instance.NbIndexFileWrintingError > 0)
@@ -552,7 +552,7 @@ namespace SESAR
                     LogHelper.WriteVerbose(instance, "No index file found, a new one is created: " + index.IndexPath + "." + detail, false);
                     break;
                 case IndexLoadStatus.Recovered:
-                    LogHelper.WriteVerbose(instance, "The index file was corrupted, it has been deleted and a new one is created: " + index.IndexPath + "." + detail, true, false, LogRequestType.Error, 0, true, EventLogEntryType.Warning);
+                    LogHelper.WriteVerbose(instance, "The index file was corrupted, it has been deleted and a new one is created: " + index.IndexPath + "." + detail, true, false, MessengingLogRequestType.Error, 0, true, EventLogEntryType.Warning);
                     break;
                 default:
                     // Any other status is not logged, and the error and scan messages below are
@@ -609,7 +609,7 @@ namespace SESAR
                     // The indexing is aborted and will be tried again at the next
                     // synchronization.
                     index.AbortScan();
-                    LogHelper.WriteVerbose(instance, "Unable to index the files for restoration, it will be tried again. " + e.ToString(), true, false, LogRequestType.Error);
+                    LogHelper.WriteVerbose(instance, "Unable to index the files for restoration, it will be tried again. " + e.ToString(), true, false, MessengingLogRequestType.Error);
                 }
             }, TaskCreationOptions.LongRunning);
         }
