@@ -41,7 +41,7 @@ namespace SESAR
             }
             foreach (FileMetaData file in response.FilesMetaData.Files)
             {
-                file.RealFileName = ReplaceRepeatOccurence(file.RealFileName, "signed_", true);
+                file.RealFileName = ReplaceRepeatOccurrence(file.RealFileName, "signed_", true);
                 file.RealFileName = RemoveInvalidChars(file.RealFileName);
                 // Names longer than 60 characters are cut to 57 characters and the extension is
                 // added back. The first 57 may already hold part of the extension, so it can
@@ -258,7 +258,7 @@ namespace SESAR
                         // Disk-stored files are encrypted in place only after all moves finish, so
                         // the store folder never holds a mix of moved and half-encrypted files
                         // from this message.
-                        EncryptFileLocaly(instance, storePath);
+                        EncryptFileLocally(instance, storePath);
 
 
                     }
@@ -310,7 +310,7 @@ namespace SESAR
             return candidateFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static void EncryptFileLocaly(SESARConfig instance, string storePath)
+        private static void EncryptFileLocally(SESARConfig instance, string storePath)
         {
 
             // With neither key configured, files stay in plain form. When both are set, the AES
@@ -346,12 +346,12 @@ namespace SESAR
                 }
                 catch (Exception ex)
                 {
-                    instance.WriteVerbose(ex.ToString(), true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.EncryptFileLocaly, notify: false);
+                    instance.WriteVerbose(ex.ToString(), true, true, SecureExchangesSDK.SecureExchanges.MessengingLogRequestType.Error, (int)EventIDSESAR.EncryptFileLocally, notify: false);
                 }
             }
 
         }
-        private static bool UnencryptFilesAndMoveTotemporaryDirectory(SESARConfig instance, string path, List<FileLocation> filesLocation, out string rootTempDir, out Exception ex)
+        private static bool UnencryptFilesAndMoveToTemporaryDirectory(SESARConfig instance, string path, List<FileLocation> filesLocation, out string rootTempDir, out Exception ex)
         {
             ex = null;
             var rootDir = instance.PathReceivedFolder;

@@ -431,7 +431,7 @@ namespace SESAR
         /// </summary>
         /// <param name="instance"></param>
         /// <returns></returns>
-        private static async Task<bool> WaitIfMaximumConcurentDownloadMessageIsReach(SESARConfig instance)
+        private static async Task<bool> WaitIfMaximumConcurrentDownloadMessageIsReached(SESARConfig instance)
         {
             // Waits only while reads are in progress and the count has reached the configured
             // maximum. With no read in progress it returns at once, even if the maximum is zero or
@@ -721,10 +721,10 @@ namespace SESAR
         /// Replace all repeat occurences of a sentence in a string.
         /// </summary>
         /// <param name="sentence">Sentence to analyze</param>
-        /// <param name="findeSentence">Sentence that we will determine how many times it repeats itself in the sentence </param>
+        /// <param name="findSentence">Sentence that we will determine how many times it repeats itself in the sentence </param>
         /// <param name="caseSensitive">Makes the string non case sensitive.</param>
         /// <returns>Returned sentence with the replaced count</returns>
-        private static string ReplaceRepeatOccurence(string sentence, string findeSentence, bool caseSensitive = false)
+        private static string ReplaceRepeatOccurrence(string sentence, string findSentence, bool caseSensitive = false)
         {
             var str = sentence;
             if (!string.IsNullOrEmpty(str))
@@ -732,18 +732,18 @@ namespace SESAR
                 int sCount = 0;
                 // With caseSensitive true both strings are lowered before the prefix test. With
                 // false the test uses plain StartsWith.
-                while ((caseSensitive == true && str.ToLower().StartsWith(findeSentence.ToLower())) || (caseSensitive == false && str.StartsWith(findeSentence)))
+                while ((caseSensitive == true && str.ToLower().StartsWith(findSentence.ToLower())) || (caseSensitive == false && str.StartsWith(findSentence)))
                 {
                     sCount++;
                     // Leading repeats are removed one by one, so only a run at the start of the
                     // string is counted. For example, "RE: RE: Hi" with "RE: " gives "RE: (2)Hi".
-                    str = str.Substring(findeSentence.Length);
+                    str = str.Substring(findSentence.Length);
                 }
                 // With no leading match the input is returned unchanged. It is not rewritten as
                 // "(0)".
                 if (sCount > 0)
                 {
-                    str = $"{findeSentence}({sCount}){str}";
+                    str = $"{findSentence}({sCount}){str}";
                 }
             }
             return str;

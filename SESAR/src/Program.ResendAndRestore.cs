@@ -171,7 +171,7 @@ namespace SESAR
                                         // this request is deleted first. From here on, every
                                         // cleanup call deletes that returned directory.
                                         DeleteResendTempDirectory(instance, tempProcessDirectory);
-                                        if (!UnencryptFilesAndMoveTotemporaryDirectory(instance, Path.GetDirectoryName(manifestFile), storeManifest.FilesLocation, out tempProcessDirectory, out finaliserException))
+                                        if (!UnencryptFilesAndMoveToTemporaryDirectory(instance, Path.GetDirectoryName(manifestFile), storeManifest.FilesLocation, out tempProcessDirectory, out finaliserException))
                                         {
                                             if (finaliserException != null)
                                             {

@@ -488,22 +488,22 @@ namespace SESAR
                 {
                     // The in-memory index is never lost: the pending entries will be
                     // written at the next flush attempt.
-                    instance.NbIndexFileWrintingError++;
-                    if (instance.NbIndexFileWrintingError == 1)
+                    instance.NbIndexFileWritingError++;
+                    if (instance.NbIndexFileWritingError == 1)
                     {
                         LogHelper.WriteVerbose(instance, "Unable to write index file, the new entries are kept in memory and the write will be tried again. If the service stops before, the index is built again from the store folder at the next start. " + flushError.ToString(), false);
                     }
-                    else if (instance.NbIndexFileWrintingError == _indexWriteErrorsBeforeNotice)
+                    else if (instance.NbIndexFileWritingError == _indexWriteErrorsBeforeNotice)
                     {
-                        LogHelper.WriteVerbose(instance, string.Format("Unable to write index file after {0} attempts, the entries are still kept in memory. {1}", instance.NbIndexFileWrintingError, flushError.ToString()), true, false, MessengingLogRequestType.Error, 0, true, EventLogEntryType.Warning);
+                        LogHelper.WriteVerbose(instance, string.Format("Unable to write index file after {0} attempts, the entries are still kept in memory. {1}", instance.NbIndexFileWritingError, flushError.ToString()), true, false, MessengingLogRequestType.Error, 0, true, EventLogEntryType.Warning);
                     }
                 }
-                else if (instance.NbIndexFileWrintingError > 0)
+                else if (instance.NbIndexFileWritingError > 0)
                 {
-                    LogHelper.WriteVerbose(instance, string.Format("The index file is written again after {0} failed attempts.", instance.NbIndexFileWrintingError), false);
+                    LogHelper.WriteVerbose(instance, string.Format("The index file is written again after {0} failed attempts.", instance.NbIndexFileWritingError), false);
                     // Reset only after a success, so the threshold notice can come again after a
                     // later run of failures.
-                    instance.NbIndexFileWrintingError = 0;
+                    instance.NbIndexFileWritingError = 0;
                 }
                 // TryBeginScan gates the scan so only one background scan thread is started while
                 // a scan is pending.
@@ -672,7 +672,7 @@ namespace SESAR
         }
 
         // Shared by the FileSystemWatcher and by the indexing inline of the scan.
-        private static void AddSotreManifestEntries(SESARConfig instance, StoreManifest storeManifest, string storePath)
+        private static void AddStoreManifestEntries(SESARConfig instance, StoreManifest storeManifest, string storePath)
         {
             // The manifest may have no tracking list; the recipient entries are indexed in either
             // case.

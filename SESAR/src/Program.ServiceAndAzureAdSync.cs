@@ -152,7 +152,7 @@ namespace SESAR
                                 }
                                 if (manifest != null)
                                 {
-                                    AddSotreManifestEntries(instance, manifest, Path.GetDirectoryName(manifestFile));
+                                    AddStoreManifestEntries(instance, manifest, Path.GetDirectoryName(manifestFile));
                                 }
                             }
                             catch (JsonException) { }
@@ -306,7 +306,7 @@ namespace SESAR
 
                     // Only user and group members are used. Other directory object types, such as
                     // devices, are skipped.
-                    var oDataType = getODataType(directory);
+                    var oDataType = GetODataType(directory);
                     LogHelper.WriteVerbose(instance, $"Odatauser {oDataType} ==> counter {counter}", false);
                     if (oDataType == "microsoft.graph.user")
                     {
@@ -390,7 +390,7 @@ namespace SESAR
 
                     foreach (DirectoryObject directoryObject in groupMembers)
                     {
-                        if (getODataType(directoryObject) == "microsoft.graph.group")
+                        if (GetODataType(directoryObject) == "microsoft.graph.group")
                         {
                             Group group = (Group)directoryObject;
 
@@ -562,7 +562,7 @@ namespace SESAR
                                 string smsCountry = "CA";
                                 try
                                 {
-                                    smsCountry = getSmsCountry(country);
+                                    smsCountry = GetSmsCountry(country);
                                 }
                                 catch (Exception _)
                                 {
@@ -736,7 +736,7 @@ namespace SESAR
             return valid;
         }
 
-        static string getODataType(DirectoryObject directoryObject)
+        static string GetODataType(DirectoryObject directoryObject)
         {
             string type = directoryObject.ODataType;
             // The OData type arrives with a leading '#', as in "#microsoft.graph.user". It is
@@ -748,7 +748,7 @@ namespace SESAR
             return type;
         }
 
-        private static string getSmsCountry(string countryName)
+        private static string GetSmsCountry(string countryName)
         {
             // Country names are matched exactly and with case, against the helper's list. The
             // result is the phone code, or null when no country matches.

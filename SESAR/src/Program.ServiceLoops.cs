@@ -31,7 +31,7 @@ namespace SESAR
             ReadMessage = 2,
             FileDownload = 3,
             DownloadMessageFile = 4,
-            EncryptFileLocaly = 5,
+            EncryptFileLocally = 5,
             Start = 6,
             GetMessage = 7,
             DecryptTrackingRecipientList = 8,

@@ -181,7 +181,7 @@ namespace SESAR
                 return false;
             }
             File.WriteAllText(Path.Combine(storePath, _manifestFileName), JsonConvert.SerializeObject(storeManifest));
-            AddSotreManifestEntries(instance, storeManifest, storePath);
+            AddStoreManifestEntries(instance, storeManifest, storePath);
             if (fallback)
             {
                 Directory.CreateDirectory(instance.FallbackDirectory);

@@ -332,7 +332,7 @@ namespace SESAR
 
                                     // Throttles the loop. The next message is not started while
                                     // the number of concurrent downloads is at its maximum.
-                                    WaitIfMaximumConcurentDownloadMessageIsReach(instance).Wait();
+                                    WaitIfMaximumConcurrentDownloadMessageIsReached(instance).Wait();
                                 }
                             }
 

@@ -97,7 +97,7 @@ namespace SESAR.Config
         /// This is overall for the SESAR instance
         /// </summary>
         [JsonIgnore]
-        public int NbIndexFileWrintingError
+        public int NbIndexFileWritingError
         {
             get;
             set;

@@ -51,7 +51,7 @@ namespace SESAR.Tests
             Assert.EndsWith(instance.ConfigName + ".sidx2", indexPath);
             Assert.Equal(2, File.ReadAllLines(indexPath).Length);
 
-            Call("AddSotreManifestEntries", instance, new StoreManifest { TrackingRecipientList = new List<TrackingRecipient> { new TrackingRecipient { TrackingID = later } } }, "later");
+            Call("AddStoreManifestEntries", instance, new StoreManifest { TrackingRecipientList = new List<TrackingRecipient> { new TrackingRecipient { TrackingID = later } } }, "later");
             Call("Stop", instance);
 
             SESARConfig restarted = NewInstance("index");
