@@ -380,14 +380,14 @@ namespace SESAR
                             catch (Exception) { }
                         }
 
-                        var filek = Path.Combine(Path.GetDirectoryName(file), _keySekFileName);
-                        if (File.Exists(filek))
+                        var sekFilePath = Path.Combine(Path.GetDirectoryName(file), _keySekFileName);
+                        if (File.Exists(sekFilePath))
                         {
                             // The key file holds Base64 of RSA-encrypted JSON containing the AES
                             // key and IV for the .secf files in that folder.
-                            Keys totalKey = JsonConvert.DeserializeObject<Keys>(CryptoHelper.DecryptRSAContentToString(instance.XmlPrivateFilesKey, System.Convert.FromBase64String(File.ReadAllText(filek)), true));
-                            byte[] IV = System.Convert.FromBase64String(totalKey.Base64IV);
-                            byte[] key = System.Convert.FromBase64String(totalKey.Base64Key);
+                            Keys sekKeys = JsonConvert.DeserializeObject<Keys>(CryptoHelper.DecryptRSAContentToString(instance.XmlPrivateFilesKey, System.Convert.FromBase64String(File.ReadAllText(sekFilePath)), true));
+                            byte[] IV = System.Convert.FromBase64String(sekKeys.Base64IV);
+                            byte[] key = System.Convert.FromBase64String(sekKeys.Base64Key);
 
                             CryptoHelper.DecryptSecfFile(file, rootTempDir, key, IV);
 
@@ -433,13 +433,13 @@ namespace SESAR
                 }
             }
             var filesDest = Directory.GetFiles(rootTempDir);
-            var fileListhHash = new List<string>();
-            filesDest.ToList().ForEach(item => fileListhHash.Add(CryptoHelper.GetSHA512OfFile(item)));
+            var fileHashes = new List<string>();
+            filesDest.ToList().ForEach(item => fileHashes.Add(CryptoHelper.GetSHA512OfFile(item)));
             // Every expected hash must be present among the restored files. One missing hash fails
             // the whole restore, and rootTempDir is left for the caller.
             foreach (var fileLocation in filesLocation)
             {
-                if (fileListhHash.Count(x => string.Compare(x, fileLocation.FileHash, true) == 0) == 0)
+                if (fileHashes.Count(x => string.Compare(x, fileLocation.FileHash, true) == 0) == 0)
                 {
                     instance.WriteVerbose("The file '" + fileLocation.FileName + "' is not found in tempPath");
                     return false;
@@ -525,8 +525,8 @@ namespace SESAR
                         {
                             globalCache = new List<SEMessenging>();
                         }
-                        var cacheFronFile = JsonConvert.DeserializeObject<List<SEMessenging>>(CryptoHelper.DecryptStringFromBytes(Convert.FromBase64String(cache.Messages), key, IV));
-                        globalCache.AddRange(cacheFronFile);
+                        var cacheFromFile = JsonConvert.DeserializeObject<List<SEMessenging>>(CryptoHelper.DecryptStringFromBytes(Convert.FromBase64String(cache.Messages), key, IV));
+                        globalCache.AddRange(cacheFromFile);
                         // Entries loaded from the database and from disk are merged, and
                         // duplicates are dropped on these five fields. The first entry in each
                         // group wins, so the database copy is kept over the disk copy.
@@ -550,8 +550,8 @@ namespace SESAR
 
         private static string GetLegalFileName(string fileName)
         {
-            var regulareReplace = Path.GetInvalidFileNameChars().Union(Path.GetInvalidPathChars()).Union(" ");
-            foreach (var item in regulareReplace)
+            var invalidChars = Path.GetInvalidFileNameChars().Union(Path.GetInvalidPathChars()).Union(" ");
+            foreach (var item in invalidChars)
             {
                 fileName = fileName.Replace(item.ToString(), "_");
             }

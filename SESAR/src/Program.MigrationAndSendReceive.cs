@@ -318,14 +318,14 @@ namespace SESAR
             var fileName = Path.GetFileName(secfFilePath).Replace(".secf", "");
             // Each call decrypts into its own new GUID directory under the received folder, so
             // parallel migrations never write to the same plain file.
-            var encryptedDirPath = Path.Combine(instance.PathReceivedFolder, Guid.NewGuid().ToString());
+            var decryptedDirPath = Path.Combine(instance.PathReceivedFolder, Guid.NewGuid().ToString());
 
-            if (!Directory.Exists(encryptedDirPath))
+            if (!Directory.Exists(decryptedDirPath))
             {
-                Directory.CreateDirectory(encryptedDirPath);
+                Directory.CreateDirectory(decryptedDirPath);
             }
 
-            var rawFilePath = Path.Combine(encryptedDirPath, fileName);
+            var rawFilePath = Path.Combine(decryptedDirPath, fileName);
             var result = DecryptSecfFile(instance, secfFilePath, rawFilePath, keys);
             if (result == true)
             {
@@ -339,11 +339,11 @@ namespace SESAR
                     // bytes are still returned.
                     try
                     {
-                        Directory.Delete(encryptedDirPath, true);
+                        Directory.Delete(decryptedDirPath, true);
                     }
                     catch (Exception ex)
                     {
-                        SESAR.Helpers.LogHelper.WriteVerbose(instance, $"Unable to delete the directory {encryptedDirPath} with secf file {ex.ToString()}", verboseDebug: false, isErrorLog: false, messengingLogrequestType: MessengingLogRequestType.SaveToLocal);
+                        SESAR.Helpers.LogHelper.WriteVerbose(instance, $"Unable to delete the directory {decryptedDirPath} with secf file {ex.ToString()}", verboseDebug: false, isErrorLog: false, messengingLogrequestType: MessengingLogRequestType.SaveToLocal);
                     }
 
 
@@ -581,7 +581,7 @@ namespace SESAR
         private static SendMessageAnswer PerformSESend(SESARConfig instance, List<string> files)
         {
             List<FileArgs> filesOfExchange = null;
-            var from = "Automated system";
+            var body = "Automated system";
             var subject = instance.Subject ?? "";
             var recipients = new List<RecipientInfo>();
             // The exchange uses one fixed recipient, so the first recipient answer is the answer
@@ -590,7 +590,7 @@ namespace SESAR
 
             SESAR.Helpers.LogHelper.WriteVerbose(instance, "Perform send", verboseDebug: false, isErrorLog: false, messengingLogrequestType: MessengingLogRequestType.SaveToLocal);
 
-            var multiRecipientAnswer = MessageHelper.MultiRecipientMessage(new MutliRecipientArgs(EndPointURI, instance.Serial, instance.APIUser, instance.APIKey, recipients, from, subject, instance.MessagePassword, filesOfExchange) { FilesPath = files });
+            var multiRecipientAnswer = MessageHelper.MultiRecipientMessage(new MutliRecipientArgs(EndPointURI, instance.Serial, instance.APIUser, instance.APIKey, recipients, body, subject, instance.MessagePassword, filesOfExchange) { FilesPath = files });
 
             // Any non-OK status is logged as an error with an email request, and null is returned.
             if (multiRecipientAnswer.Status == (int)HttpStatusCode.OK)
@@ -722,17 +722,17 @@ namespace SESAR
         /// </summary>
         /// <param name="sentence">Sentence to analyze</param>
         /// <param name="findSentence">Sentence that we will determine how many times it repeats itself in the sentence </param>
-        /// <param name="caseSensitive">Makes the string non case sensitive.</param>
+        /// <param name="ignoreCase">Makes the string non case sensitive.</param>
         /// <returns>Returned sentence with the replaced count</returns>
-        private static string ReplaceRepeatOccurrence(string sentence, string findSentence, bool caseSensitive = false)
+        private static string ReplaceRepeatOccurrence(string sentence, string findSentence, bool ignoreCase = false)
         {
             var str = sentence;
             if (!string.IsNullOrEmpty(str))
             {
                 int sCount = 0;
-                // With caseSensitive true both strings are lowered before the prefix test. With
+                // With ignoreCase true both strings are lowered before the prefix test. With
                 // false the test uses plain StartsWith.
-                while ((caseSensitive == true && str.ToLower().StartsWith(findSentence.ToLower())) || (caseSensitive == false && str.StartsWith(findSentence)))
+                while ((ignoreCase == true && str.ToLower().StartsWith(findSentence.ToLower())) || (ignoreCase == false && str.StartsWith(findSentence)))
                 {
                     sCount++;
                     // Leading repeats are removed one by one, so only a run at the start of the

@@ -80,7 +80,7 @@ namespace SESAR
                                 // base64 RSA ciphertext, and a malformed value throws before any
                                 // file work starts.
                                 var restoredMessageDecryptedPassword = resendSignatureManifestRequest.CryptedPassword == null || string.Compare(resendSignatureManifestRequest.CryptedPassword, "null", true) == 0 ? null : CryptoHelper.DecryptRSAContentToString(instance.PKCSComKey, Convert.FromBase64String(resendSignatureManifestRequest.CryptedPassword), true);
-                                var restoredMessageSubjectTrimmed = "";
+                                var restoredMessageSubject = "";
                                 List<string> filesPathToSend = new List<string>();
                                 var restoredMessageHtmlEncoded = "";
                                 List<SignFilesRequired> signFiles = new List<SignFilesRequired>();
@@ -165,17 +165,17 @@ namespace SESAR
                                         {
                                             throw new ResendErrorException("storeManifest.FilesLocation is null", $"storeManifest.FilesLocation is null. Request ID: {resendSignatureManifestRequest.MessengingSignResendID}.");
                                         }
-                                        Exception finaliserException = null;
+                                        Exception unencryptException = null;
                                         // This call replaces tempProcessDirectory with the
                                         // directory it returns, so the one created at the start of
                                         // this request is deleted first. From here on, every
                                         // cleanup call deletes that returned directory.
                                         DeleteResendTempDirectory(instance, tempProcessDirectory);
-                                        if (!UnencryptFilesAndMoveToTemporaryDirectory(instance, Path.GetDirectoryName(manifestFile), storeManifest.FilesLocation, out tempProcessDirectory, out finaliserException))
+                                        if (!UnencryptFilesAndMoveToTemporaryDirectory(instance, Path.GetDirectoryName(manifestFile), storeManifest.FilesLocation, out tempProcessDirectory, out unencryptException))
                                         {
-                                            if (finaliserException != null)
+                                            if (unencryptException != null)
                                             {
-                                                throw new ResendErrorException("Transaction was reject, unable to unencrypt files", "Transaction was reject, unable to unencrypt files. " + finaliserException.Message, finaliserException);
+                                                throw new ResendErrorException("Transaction was reject, unable to unencrypt files", "Transaction was reject, unable to unencrypt files. " + unencryptException.Message, unencryptException);
                                             }
                                             else
                                             {
@@ -279,9 +279,9 @@ namespace SESAR
                                 restoredMessageDecryptedPassword = resendSignatureManifestRequest.CryptedPassword == null || string.Compare(resendSignatureManifestRequest.CryptedPassword, "null", true) == 0 ? null : CryptoHelper.DecryptRSAContentToString(instance.PKCSComKey, Convert.FromBase64String(resendSignatureManifestRequest.CryptedPassword), true);
                                 // The subject is stored as base64 UTF-8. A null Base64Subject is
                                 // sent as a null subject rather than an empty string.
-                                restoredMessageSubjectTrimmed = storeManifest.Base64Subject == null ? null : Encoding.UTF8.GetString(Convert.FromBase64String(storeManifest.Base64Subject));
+                                restoredMessageSubject = storeManifest.Base64Subject == null ? null : Encoding.UTF8.GetString(Convert.FromBase64String(storeManifest.Base64Subject));
 
-                                var res = MessageHelper.MultiRecipientMessage(new MutliRecipientArgs(SESAR.Program.EndPointURI, instance.Serial, instance.APIUser, instance.APIKey, restoredMessageRecipientList, restoredMessageHtmlEncoded, restoredMessageSubjectTrimmed, restoredMessageDecryptedPassword)
+                                var res = MessageHelper.MultiRecipientMessage(new MutliRecipientArgs(SESAR.Program.EndPointURI, instance.Serial, instance.APIUser, instance.APIKey, restoredMessageRecipientList, restoredMessageHtmlEncoded, restoredMessageSubject, restoredMessageDecryptedPassword)
                                 {
                                     FilesPath = filesPathToSend,
                                     ManifestID = resendSignatureManifestRequest.ManifestID,

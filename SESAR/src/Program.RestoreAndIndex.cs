@@ -399,15 +399,15 @@ namespace SESAR
                     // already reflect the messages that were sent.
                     foreach (var restoreRequestTrackingID in restoreRequestTrackingIDStatus)
                     {
-                        UpdateRestoreRequestStatusArgs updataeRestoreStatusArg = new UpdateRestoreRequestStatusArgs();
-                        updataeRestoreStatusArg.EndPointUri = EndPointURI;
-                        updataeRestoreStatusArg.Serial = instance.Serial;
-                        updataeRestoreStatusArg.ApiUser = instance.APIUser;
-                        updataeRestoreStatusArg.ApiPassword = instance.APIKey;
-                        updataeRestoreStatusArg.RestoreRequestTrackingIDStatusList = restoreRequestTrackingID.Value;
-                        updataeRestoreStatusArg.XmlPrivateCOMKey = instance.PKCSComKey;
-                        updataeRestoreStatusArg.RestoreRequestID = restoreRequestTrackingID.Key;
-                        MessengingHelper.UpdateRestoreRequestStatus(updataeRestoreStatusArg);
+                        UpdateRestoreRequestStatusArgs updateRestoreStatusArgs = new UpdateRestoreRequestStatusArgs();
+                        updateRestoreStatusArgs.EndPointUri = EndPointURI;
+                        updateRestoreStatusArgs.Serial = instance.Serial;
+                        updateRestoreStatusArgs.ApiUser = instance.APIUser;
+                        updateRestoreStatusArgs.ApiPassword = instance.APIKey;
+                        updateRestoreStatusArgs.RestoreRequestTrackingIDStatusList = restoreRequestTrackingID.Value;
+                        updateRestoreStatusArgs.XmlPrivateCOMKey = instance.PKCSComKey;
+                        updateRestoreStatusArgs.RestoreRequestID = restoreRequestTrackingID.Key;
+                        MessengingHelper.UpdateRestoreRequestStatus(updateRestoreStatusArgs);
                     }
 
                     try
@@ -434,9 +434,9 @@ namespace SESAR
         {
             // Characters that are invalid in file names are removed from the subject, so "Re: a/b"
             // becomes "Re ab.zip"; an empty subject gives ".zip".
-            string FileName = Path.Combine(tempDir, String.Join("", msgSubject.Split(Path.GetInvalidFileNameChars())) + ".zip");
-            ZipFile.CreateFromDirectory(pathToZip, FileName);
-            FileInfo info = new FileInfo(FileName);
+            string zipPath = Path.Combine(tempDir, String.Join("", msgSubject.Split(Path.GetInvalidFileNameChars())) + ".zip");
+            ZipFile.CreateFromDirectory(pathToZip, zipPath);
+            FileInfo info = new FileInfo(zipPath);
             // size is cumulative across calls and holds the total of the zips not yet sent,
             // including the new one.
             size += info.Length;
@@ -452,7 +452,7 @@ namespace SESAR
                 files = new List<string>();
                 size = info.Length;
             }
-            files.Add(FileName);
+            files.Add(zipPath);
         }
 
         private static void WriteIndexFile(SESARConfig instance)

@@ -259,14 +259,14 @@ namespace SESAR
             return false;
         }
 
-        private async static Task<List<User>> GetUsersOfAzureGroup(SESARConfig instance, GraphServiceClient graphClient, Group group, HashSet<string> navGroups, int counter = 0)
+        private async static Task<List<User>> GetUsersOfAzureGroup(SESARConfig instance, GraphServiceClient graphClient, Group group, HashSet<string> navGroups, int depth = 0)
         {
             List<User> users = new List<User>();
 
-            LogHelper.WriteVerbose(instance, $"Sync group {group.DisplayName} ==> counter {counter}", false);
+            LogHelper.WriteVerbose(instance, $"Sync group {group.DisplayName} ==> counter {depth}", false);
             // Recursion depth is capped at 15 levels of nested groups. Past that, the group gives
             // no users.
-            if (counter <= 15)
+            if (depth <= 15)
             {
                 List<DirectoryObject> directoryObjects = new List<DirectoryObject>();
                 try
@@ -307,7 +307,7 @@ namespace SESAR
                     // Only user and group members are used. Other directory object types, such as
                     // devices, are skipped.
                     var oDataType = GetODataType(directory);
-                    LogHelper.WriteVerbose(instance, $"Odatauser {oDataType} ==> counter {counter}", false);
+                    LogHelper.WriteVerbose(instance, $"Odatauser {oDataType} ==> counter {depth}", false);
                     if (oDataType == "microsoft.graph.user")
                     {
                         User user = (User)directory;
@@ -318,14 +318,14 @@ namespace SESAR
                     }
                     else if (oDataType == "microsoft.graph.group")
                     {
-                        LogHelper.WriteVerbose(instance, $"Start recursive {oDataType} ==> counter {counter}", false);
+                        LogHelper.WriteVerbose(instance, $"Start recursive {oDataType} ==> counter {depth}", false);
                         Group currentGroup = (Group)directory;
                         // navGroups is shared by every level of one top-level group. A group ID is
                         // added only after its members are read, so each nested group is expanded
                         // at most once per top-level group.
                         if (!navGroups.Contains(currentGroup.Id))
                         {
-                            var groupUsers = await GetUsersOfAzureGroup(instance, graphClient, currentGroup, navGroups, counter + 1);
+                            var groupUsers = await GetUsersOfAzureGroup(instance, graphClient, currentGroup, navGroups, depth + 1);
                             if (groupUsers != null && groupUsers.Count > 0)
                             {
                                 users.AddRange(groupUsers);
@@ -487,7 +487,7 @@ namespace SESAR
                     {
                         // The return value is true when the lists differ, so mustUpdate means the
                         // directory no longer matches what was last stored.
-                        mustUpdate = ValidateSameList(planUsers, planUserInDB);
+                        mustUpdate = HasPlanUserListChanged(planUsers, planUserInDB);
                     }
 
                     if (mustUpdate)
@@ -506,10 +506,10 @@ namespace SESAR
                                 // name is used, and with no surname the second word. For example,
                                 // "Jane Doe" gives "Jane" and "Doe". With no display name, the
                                 // first name becomes "N/A" and the last name stays null.
-                                string[] DisplayName = new string[] { "N/A" };
+                                string[] displayNameParts = new string[] { "N/A" };
                                 if (user.DisplayName != null)
                                 {
-                                    DisplayName = user.DisplayName.Split(new char[] { ' ' });
+                                    displayNameParts = user.DisplayName.Split(new char[] { ' ' });
                                 }
                                 if (user.GivenName != null)
                                 {
@@ -517,15 +517,15 @@ namespace SESAR
                                 }
                                 else
                                 {
-                                    firstName = DisplayName[0];
+                                    firstName = displayNameParts[0];
                                 }
                                 if (user.Surname != null)
                                 {
                                     lastName = user.Surname;
                                 }
-                                else if (DisplayName.Length > 1)
+                                else if (displayNameParts.Length > 1)
                                 {
-                                    lastName = DisplayName[1];
+                                    lastName = displayNameParts[1];
                                 }
                                 string country = user.Country;
                                 if (country == null)
@@ -538,12 +538,12 @@ namespace SESAR
                                 string userTimeZone = null;
                                 try
                                 {
-                                    var getUserBRequest = graphClient.Users[user.Id].Request().Select("MailboxSettings").GetAsync().Result;
-                                    if (getUserBRequest != null)
+                                    var mailboxUser = graphClient.Users[user.Id].Request().Select("MailboxSettings").GetAsync().Result;
+                                    if (mailboxUser != null)
                                     {
-                                        if (getUserBRequest.MailboxSettings.TimeZone != null)
+                                        if (mailboxUser.MailboxSettings.TimeZone != null)
                                         {
-                                            userTimeZone = getUserBRequest.MailboxSettings.TimeZone;
+                                            userTimeZone = mailboxUser.MailboxSettings.TimeZone;
                                         }
                                         else
                                         {
@@ -569,7 +569,7 @@ namespace SESAR
                                     LogHelper.WriteVerbose(instance, "A user get an error with country " + smsCountry, false);
                                 }
 
-                                var useImport = new ImportContact
+                                var importContact = new ImportContact
                                 {
                                     FirstName = firstName,
                                     LastName = lastName,
@@ -581,7 +581,7 @@ namespace SESAR
                                     UserTimeZone = userTimeZone,
                                     DefaultSMSCountry = smsCountry
                                 };
-                                importUsers.Add(useImport);
+                                importUsers.Add(importContact);
                             }
                             catch (Exception ex)
                             {
@@ -651,7 +651,7 @@ namespace SESAR
                             else
                             {
                                 // In file mode the whole current list replaces the file, and
-                                // becomes the baseline for the next ValidateSameList.
+                                // becomes the baseline for the next HasPlanUserListChanged.
                                 string serialisedUsers = JsonConvert.SerializeObject(planUsers);
                                 File.WriteAllText(_AzureAD_PlanUserPath, serialisedUsers);
                             }
@@ -679,7 +679,7 @@ namespace SESAR
             }
         }
 
-        private static bool ValidateSameList(List<PlanUser> planUsers, List<PlanUser> listInFile)
+        private static bool HasPlanUserListChanged(List<PlanUser> planUsers, List<PlanUser> listInFile)
         {
             bool mustUpdate = false;
             // Differing counts alone force an update. With equal counts, every stored entry must

@@ -51,7 +51,7 @@ namespace SESAR
             // The installer is looked for next to the running service assembly, not in the working
             // directory, which for a service is usually the system folder.
             string currentExePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string tempInsaller = Path.Combine(currentExePath, "InstallSesar.exe");
+            string localInstallerPath = Path.Combine(currentExePath, "InstallSesar.exe");
             while (true)
             {
                 try
@@ -82,18 +82,18 @@ namespace SESAR
                             needUpdate = true;
                             updateGuid = result.NewVersionID;
                         }
-                        foreach (SESARProcessExecution mesurement in Enum.GetValues(typeof(SESARProcessExecution)))
+                        foreach (SESARProcessExecution process in Enum.GetValues(typeof(SESARProcessExecution)))
                         {
                             // Indexing assumes every SESARProcessExecution value has an entry in
                             // mesureToolsDictionnary; a missing key throws and skips this round
                             // until the outer catch.
-                            LogHelper.WriteVerbose(instance, $"{mesurement.ToString()} {instance.mesureToolsDictionnary[mesurement].ElapsedMilliseconds} ms");
+                            LogHelper.WriteVerbose(instance, $"{process.ToString()} {instance.mesureToolsDictionnary[process].ElapsedMilliseconds} ms");
                         }
                     }
 
                     // Without the local installer nothing happens this round; the check runs again
                     // after the five-minute delay.
-                    if (needUpdate && File.Exists(tempInsaller))
+                    if (needUpdate && File.Exists(localInstallerPath))
                     {
                         var startTime = DateTime.Now;
 
@@ -109,7 +109,7 @@ namespace SESAR
                             LogHelper.WriteVerbose(instance, $"Set the thread to process at {instance.ThreadToProcess}");
                         }
 
-                        bool needToWaitProcessing = false;
+                        bool processingFinished = false;
                         // There is no timeout: the update waits as long as any instance still has
                         // a job in execution, checking every 10 seconds.
                         while (true)
@@ -129,7 +129,7 @@ namespace SESAR
 
                             if (noMoreProcessing)
                             {
-                                needToWaitProcessing = true;
+                                processingFinished = true;
                                 Log("////////////////////// START THE UPDATE \\\\\\\\\\\\\\\\\\\\\\\\");
                                 break;
                             }
@@ -139,7 +139,7 @@ namespace SESAR
 
                         // Always true once the wait loop exits, because it only leaves through the
                         // break that sets it.
-                        if (needToWaitProcessing)
+                        if (processingFinished)
                         {
                             // The installer receives this object as JSON over the pipe, so its
                             // property names are part of the contract with the installer.
@@ -159,8 +159,8 @@ namespace SESAR
                                     File.Delete(pathToInstaller);
                                 }
 
-                                Log("Copy file from " + tempInsaller + " to " + pathToInstaller);
-                                File.Copy(tempInsaller, pathToInstaller);
+                                Log("Copy file from " + localInstallerPath + " to " + pathToInstaller);
+                                File.Copy(localInstallerPath, pathToInstaller);
 
                                 if (File.Exists(pathToInstaller))
                                 {
@@ -213,15 +213,15 @@ namespace SESAR
 
                             // Reached both after the grace period and after an exception, so the
                             // local installer is asked to restart the service in either case.
-                            Log("Install update fail, restart the service with " + tempInsaller);
-                            ExecuteProcess(tempInsaller, $"r \"{ServiceName}\"");
+                            Log("Install update fail, restart the service with " + localInstallerPath);
+                            ExecuteProcess(localInstallerPath, $"r \"{ServiceName}\"");
                         }
                     }
                     else
                     {
-                        if (!File.Exists(tempInsaller))
+                        if (!File.Exists(localInstallerPath))
                         {
-                            Log("The installer to update is not fin " + tempInsaller);
+                            Log("The installer to update is not fin " + localInstallerPath);
                         }
                     }
                 }

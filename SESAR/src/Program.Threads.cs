@@ -29,27 +29,27 @@ namespace SESAR
 
             // Returns false when IgnoreDatabase is false, the database flush fails, and the disk
             // branch is not taken.
-            bool lIsFlusherSuccess = false;
+            bool flushSucceeded = false;
             if (!instance.IgnoreDatabase)
             {
                 try
                 {
                     // CacheManager reports failure by returning an exception instead of throwing.
                     // It is thrown here so the catch below handles both cases the same way.
-                    Exception FLUSHCACHEException = new CacheManager(instance).FlushCache();
-                    if (FLUSHCACHEException != null)
-                        throw FLUSHCACHEException;
+                    Exception flushException = new CacheManager(instance).FlushCache();
+                    if (flushException != null)
+                        throw flushException;
                     else
                     {
                         LogHelper.WriteVerbose(instance, "Cleanup cache in DB is successful", false);
-                        lIsFlusherSuccess = true;
+                        flushSucceeded = true;
                     }
                 }
                 catch (Exception e)
                 {
 
                     ManageDBException(instance, e, "Cleanup cache in DB failed. Error message : ");
-                    lIsFlusherSuccess = false;
+                    flushSucceeded = false;
                 }
             }
             // The cache file is removed when the database is ignored, and also when this cycle
@@ -57,27 +57,27 @@ namespace SESAR
             // database is back.
             if (instance.IgnoreDatabase || diskCacheWasUsed)
             {
-                String FilePath = GetCacheFileLocation(instance);
+                String cachePath = GetCacheFileLocation(instance);
 
                 try
                 {
-                    if (File.Exists(FilePath))
+                    if (File.Exists(cachePath))
                     {
-                        File.Delete(FilePath);
-                        LogHelper.WriteVerbose(instance, "Cleanup file cache : " + Path.GetFullPath(FilePath) + " is success", false);
+                        File.Delete(cachePath);
+                        LogHelper.WriteVerbose(instance, "Cleanup file cache : " + Path.GetFullPath(cachePath) + " is success", false);
                     }
                     // The file step counts as success even when no file exists. Its result
                     // overrides the database result whenever this branch runs.
-                    lIsFlusherSuccess = true;
+                    flushSucceeded = true;
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.WriteVerbose(instance, "Cleanup file cache : " + Path.GetFullPath(FilePath) + " is fail. Error message : " + ex.ToString(), false);
-                    lIsFlusherSuccess = false;
+                    LogHelper.WriteVerbose(instance, "Cleanup file cache : " + Path.GetFullPath(cachePath) + " is fail. Error message : " + ex.ToString(), false);
+                    flushSucceeded = false;
                 }
             }
 
-            return lIsFlusherSuccess;
+            return flushSucceeded;
         }
 
         private static InitSesarResponse InitializeLoopOnline(Config.SESARConfig instance)
@@ -310,12 +310,12 @@ namespace SESAR
                                 LogHelper.WriteVerbose(instance, "Get messengings keys");
 
                                 GetBusinessMessenginKeysArgs argsKeys = new GetBusinessMessenginKeysArgs(EndPointURI, instance.Serial, instance.APIUser, instance.APIKey);
-                                GetBusinessMessenginKeysAnswer GetBusinessMessenginKeysAnswer = MessengingHelper.GetBusinessMessenginKeys(argsKeys);
-                                if (GetBusinessMessenginKeysAnswer != null)
+                                GetBusinessMessenginKeysAnswer keysAnswer = MessengingHelper.GetBusinessMessenginKeys(argsKeys);
+                                if (keysAnswer != null)
                                 {
                                     // The file key is replaced only when an answer comes back. On
                                     // null, the key from an earlier cycle stays in use.
-                                    instance.XmlPublicMessengingFileKey = GetBusinessMessenginKeysAnswer.XmlPublicMessengingFileKey;
+                                    instance.XmlPublicMessengingFileKey = keysAnswer.XmlPublicMessengingFileKey;
                                 }
                                 
                                 LogHelper.WriteVerbose(instance, String.Format("{0} messages found ", messengingObjects.Count), true, false, default(MessengingLogRequestType));
@@ -677,14 +677,14 @@ namespace SESAR
         {
             // The installer folder sits next to the executing assembly and is created on first
             // use.
-            String results = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "installer");
+            String installerPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "installer");
 
-            if (!Directory.Exists(results))
+            if (!Directory.Exists(installerPath))
             {
-                Directory.CreateDirectory(results);
+                Directory.CreateDirectory(installerPath);
             }
 
-            return results;
+            return installerPath;
         }
 
         private static void StartMigrationToDBThread(Config.SESARConfig instance)
@@ -704,7 +704,7 @@ namespace SESAR
                             Exception exception;
                             var migrationStatus = manager.GetMigrationStatus(out exception);
                             bool migrateMessagesInHardDriveToDBSuccess = true;
-                            bool deleteFromHardDriveSuccess = true;
+                            bool migrateFallbackDirectoriesSuccess = true;
 
                             if (exception != null)
                                 throw exception;
@@ -732,7 +732,7 @@ namespace SESAR
                                             
                                             if (!ExecuteMigrationOfDirectory(instance, content))
                                             {
-                                                deleteFromHardDriveSuccess = false;
+                                                migrateFallbackDirectoriesSuccess = false;
                                             }
                                             else
                                             {
@@ -773,7 +773,7 @@ namespace SESAR
                             // fallback directory succeeded.
                             if (migrationStatus != null && !migrationStatus.MigrationComplete)
                             {
-                                exception = manager.SetMigrationCompleteInStatus(migrateMessagesInHardDriveToDBSuccess && deleteFromHardDriveSuccess, migrationStatus.MigrationID);
+                                exception = manager.SetMigrationCompleteInStatus(migrateMessagesInHardDriveToDBSuccess && migrateFallbackDirectoriesSuccess, migrationStatus.MigrationID);
                             }
 
                             if (exception != null)
