@@ -438,9 +438,8 @@ namespace SESAR
             // less.
             while (instance.MessageReadInProgress > 0 && instance.MessageReadInProgress >= instance.MaximumConcurentMessageDownload)
             {
-                // Polls at the _indexScanFlushThreshold interval until a running read decrements
-                // the counter.
-                await Task.Delay(_indexScanFlushThreshold);
+                // Polls every 500 ms until a running read decrements the counter.
+                await Task.Delay(500);
             }
             return true;
         }
