@@ -125,8 +125,7 @@ namespace SESAR
                         if (filesToUpload.Contains(file.SHA512))
                         {
                             FileLocation found = locations.Find(item => (item.FileHash == file.SHA512) && !item.IsDownloaded);
-                            Exception ex = null;
-                            ex = fileManager.StoreFile(file.FilePath, instance.DBKey, file.SHA512).Result;
+                            Exception ex = fileManager.StoreFile(file.FilePath, instance.DBKey, file.SHA512).Result;
                             if (ex != null)
                             {
                                 throw ex;
@@ -354,9 +353,7 @@ namespace SESAR
         private static bool UnencryptFilesAndMoveToTemporaryDirectory(SESARConfig instance, string path, List<FileLocation> filesLocation, out string rootTempDir, out Exception ex)
         {
             ex = null;
-            var rootDir = instance.PathReceivedFolder;
-            var tmpGuid = Guid.NewGuid();
-            rootTempDir = Path.Combine(rootDir, tmpGuid.ToString());
+            rootTempDir = Path.Combine(instance.PathReceivedFolder, Guid.NewGuid().ToString());
             CreateTempDirWithPermission(rootTempDir);
             foreach (var file in Directory.GetFiles(path))
             {
@@ -409,7 +406,6 @@ namespace SESAR
                     try
                     {
                         SecureExchangesSDK.Helpers.SEEHelper seeHelper = new SecureExchangesSDK.Helpers.SEEHelper();
-                        var outputAttFile = Path.Combine(rootTempDir, Path.GetFileName(file).Replace(".see", ""));
                         bool success = seeHelper.UnEncryptSeeFile(file, rootTempDir, instance.XmlPrivateFilesKey, true).Result;
                         if (!success)
                         {

@@ -588,11 +588,7 @@ namespace SESAR
                                 LogHelper.WriteVerbose(instance, "An error occur with a user " + planUser.User.DisplayName + " " + ex.ToString(), false);
                             }
                         }
-                        var myAttributes = instance;
-                        Guid serial = myAttributes.Serial;
-                        Guid SESIDUser = myAttributes.APIUser;
-                        Guid SESIDKey = myAttributes.APIKey;
-                        SyncUsersAnswer answer = ContactHelper.ImportUsers(new ImportUsersArgs(EndPointURI, serial, SESIDUser, SESIDKey)
+                        SyncUsersAnswer answer = ContactHelper.ImportUsers(new ImportUsersArgs(EndPointURI, instance.Serial, instance.APIUser, instance.APIKey)
                         {
                             UserList = importUsers
                         });

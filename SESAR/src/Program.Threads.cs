@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using SESAR.Helpers;
 using SESAR.Models;
 using SESARCore.Manager;
-using SESARCore.Models.Contract;
 using SecureExchangesSDK.Helpers;
 using SecureExchangesSDK.Models.Answer;
 using SecureExchangesSDK.Models.Args;
@@ -596,8 +595,7 @@ namespace SESAR
                                 {
                                     foreach (SESARCore.Models.Data.SesarWebHookDBObj hook in webHooksNotSent)
                                     {
-                                        bool v = WebHookCall(instance, hook.WebHook, hook.WebHookID.ToString());
-                                        if (v)
+                                        if (WebHookCall(instance, hook.WebHook, hook.WebHookID.ToString()))
                                         {
                                             // The execution date is recorded only after a
                                             // successful call. Failed hooks stay in the not-sent
@@ -816,19 +814,18 @@ namespace SESAR
                     {
                         try
                         {
-                            ISESARMongoDB isesarMongoDB = instance;
-                            if (isesarMongoDB.IsDBAvailable)
+                            if (instance.IsDBAvailable)
                             {
                                 // The fallback flag is written only when availability changes, so
                                 // the log shows transitions instead of an entry every 30 seconds.
-                                if(isesarMongoDB.FallbackEngaged)
+                                if(instance.FallbackEngaged)
                                 {
                                     SetFallbackEngaged(instance, false);
                                 }
                             } 
                             else
                             {
-                                if (!isesarMongoDB.FallbackEngaged)
+                                if (!instance.FallbackEngaged)
                                 {
                                     SetFallbackEngaged(instance, true);
                                 }
