@@ -60,13 +60,13 @@ namespace SESAR
                     Exception ex = null;
 
 
-                    fs_files f = fileManager.GetFs_Files(file.SHA512, out ex);
+                    fs_files storedFile = fileManager.GetFs_Files(file.SHA512, out ex);
                     if (ex != null)
                     {
                         throw ex;
                     }
 
-                    if (f == null)
+                    if (storedFile == null)
                     {
                         filesToUpload.Add(file.SHA512);
                     }
@@ -75,10 +75,10 @@ namespace SESAR
                         // The file is already stored under this hash, so only the first location
                         // with this hash that is not yet marked is flagged. Each duplicate hash in
                         // locations is matched once per file.
-                        FileLocation p = locations.Find(item => item.FileHash == file.SHA512 && !item.IsDownloaded);
-                        if (p != null)
+                        FileLocation location = locations.Find(item => item.FileHash == file.SHA512 && !item.IsDownloaded);
+                        if (location != null)
                         {
-                            p.IsDownloaded = true;
+                            location.IsDownloaded = true;
                         }
                         file.FileState = State.Success;
                         file.Uncrypted = true;
@@ -466,9 +466,9 @@ namespace SESAR
                 string hash = CryptoHelper.GetSHA512OfFile(encryptedFile);
                 // The relative folder is made by removing root from the directory path. Every
                 // match is removed, not just the leading one.
-                string pathnoDrive = Path.GetDirectoryName(file).Replace(root, "");
-                instance.WriteVerbose("Path : " + pathnoDrive);
-                filesLocation.Add(new FileLocation { AbsolutePath = pathnoDrive, FileHash = hash, FullPath = encryptedFile, FileName = Path.GetFileName(encryptedFile) });
+                string relativeDirectory = Path.GetDirectoryName(file).Replace(root, "");
+                instance.WriteVerbose("Path : " + relativeDirectory);
+                filesLocation.Add(new FileLocation { AbsolutePath = relativeDirectory, FileHash = hash, FullPath = encryptedFile, FileName = Path.GetFileName(encryptedFile) });
             }
         }
 

@@ -74,7 +74,7 @@ namespace SESAR
         /// </summary>
         /// <param name="filePath">File path to decrypt</param>
         /// <param name="unencryptedFilePathDirectory">Directory where the file will be decrypted.</param>
-        /// <param name="occuredEx">Exception</param>
+        /// <param name="occurredEx">Exception</param>
         /// <param name="keyFile">Path to the key file</param>
         /// <returns></returns>
         public static string DecryptFileForMigration(SESARConfig instance, string filePath, string unencryptedFilePathDirectory, out string fileHash, out long fileSize, out Exception occuredEx, string keyFile = "")
@@ -607,15 +607,15 @@ namespace SESAR
         /// Perform receive process
         /// </summary>
         /// <param name="instance"></param>
-        /// <param name="m"></param>
-        private static bool PerformReceived(SESARConfig instance, SEMessenging m)
+        /// <param name="messenging"></param>
+        private static bool PerformReceived(SESARConfig instance, SEMessenging messenging)
         {
             bool success = false;
             try
             {
                 // The message is parsed before the mode check. A message that is not valid JSON is
                 // logged and returns false in every mode.
-                CallBackCryptedObject crypted = JsonConvert.DeserializeObject<CallBackCryptedObject>(m.Message);
+                CallBackCryptedObject crypted = JsonConvert.DeserializeObject<CallBackCryptedObject>(messenging.Message);
                 if (instance.Mode == SEMessengingMode.Receive || instance.Mode == SEMessengingMode.SendAndReceived)
                 {
                     // success is set right before the increment. The finally block then decrements
@@ -646,7 +646,7 @@ namespace SESAR
                     // communication RSA key. In other modes the instance key and IV are used.
                     if (instance.KeyExchangesMode == MessengingMode.WD)
                     {
-                        Keys keys = JsonConvert.DeserializeObject<Keys>(CryptoHelper.DecryptRSAContentToString(instance.PKCSComKey, Convert.FromBase64String(m.CryptedAESKeyWithPublicKeyComMessenging)));
+                        Keys keys = JsonConvert.DeserializeObject<Keys>(CryptoHelper.DecryptRSAContentToString(instance.PKCSComKey, Convert.FromBase64String(messenging.CryptedAESKeyWithPublicKeyComMessenging)));
                         key = Convert.FromBase64String(keys.Base64Key);
                         iv = Convert.FromBase64String(keys.Base64IV);
                     }
@@ -675,12 +675,12 @@ namespace SESAR
                         }
                     }
                     string printableManifest = null;
-                    if (!string.IsNullOrEmpty(m.CryptedRootDirectory))
+                    if (!string.IsNullOrEmpty(messenging.CryptedRootDirectory))
                     {
-                        printableManifest = m.CryptedRootDirectory;
+                        printableManifest = messenging.CryptedRootDirectory;
                     }
 
-                    string encodeInSubject = "";
+                    string sentDateText = "";
                     // Recipients is read whenever the manifest is present. The date comes only
                     // from the first recipient.
                     if (manifest != null) 
@@ -688,16 +688,16 @@ namespace SESAR
                         var secureExchangeRecipient = manifest.Recipients?.FirstOrDefault();
                         if (secureExchangeRecipient != null) 
                         {
-                            encodeInSubject = $"Message sent on :{secureExchangeRecipient.DateSent}";
+                            sentDateText = $"Message sent on :{secureExchangeRecipient.DateSent}";
                         }
                     }
 
-                    SESAR.Helpers.LogHelper.WriteVerbose(instance, "All parameters set correctly. Lauch the read message. " + encodeInSubject + " ", verboseDebug: false, isErrorLog: false, messengingLogrequestType: MessengingLogRequestType.SaveToLocal);
+                    SESAR.Helpers.LogHelper.WriteVerbose(instance, "All parameters set correctly. Lauch the read message. " + sentDateText + " ", verboseDebug: false, isErrorLog: false, messengingLogrequestType: MessengingLogRequestType.SaveToLocal);
 
                     // The read happens inside the try. The in-progress counter therefore stays
                     // raised for the whole download and drops in the finally block after
                     // ReadMessage returns.
-                    return ReadMessage(instance, callback.SecureExchangesURL, string.Empty, callback.Password, printableManifest, m.CryptedAESKeyWithPublicKeyFileMessenging, manifest, m.IsReply, m);                  
+                    return ReadMessage(instance, callback.SecureExchangesURL, string.Empty, callback.Password, printableManifest, messenging.CryptedAESKeyWithPublicKeyFileMessenging, manifest, messenging.IsReply, messenging);                  
                 }
             }
             catch (Exception ex)

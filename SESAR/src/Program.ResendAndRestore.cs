@@ -200,13 +200,13 @@ namespace SESAR
                                             });
                                             if (filePath != null && !string.IsNullOrEmpty(filePath))
                                             {
-                                                var SHA512 = CryptoHelper.GetSHA512OfFile(filePath, true);
+                                                var sha512 = CryptoHelper.GetSHA512OfFile(filePath, true);
                                                 // The metadata lookup ignores case, but the match
                                                 // above compares hashes exactly. fileMetadata can
                                                 // still be null here. ManageResendFile then sends
                                                 // the file without asking for a signature.
-                                                var fileMetadata = storeManifest.FilesMetaData.FirstOrDefault(fmd => { return string.Compare(fmd.FileHash, SHA512, true) == 0; });
-                                                ManageResendFile(filePath, fileMetadata, SHA512, ref filesPathToSend, ref signFiles);
+                                                var fileMetadata = storeManifest.FilesMetaData.FirstOrDefault(fmd => { return string.Compare(fmd.FileHash, sha512, true) == 0; });
+                                                ManageResendFile(filePath, fileMetadata, sha512, ref filesPathToSend, ref signFiles);
                                             }
                                         }); //End Foreach
 
@@ -379,7 +379,7 @@ namespace SESAR
         /// missing file is skipped without an error, and the count check in the caller catches that
         /// on the disk path.
         /// </summary>
-        private static void ManageResendFile(string tempFilePath, FileMetaData fileMetadata, string SHA512, ref List<string> filesPathToSend, ref List<SignFilesRequired> signFiles)
+        private static void ManageResendFile(string tempFilePath, FileMetaData fileMetadata, string sha512, ref List<string> filesPathToSend, ref List<SignFilesRequired> signFiles)
         {
             if (File.Exists(tempFilePath))
             {
@@ -389,11 +389,11 @@ namespace SESAR
                     // A signature request must carry the hash, because that hash identifies the
                     // file to sign. An empty hash throws a plain Exception. The caller treats it
                     // as a generic error, not a retry.
-                    if (string.IsNullOrEmpty(SHA512))
+                    if (string.IsNullOrEmpty(sha512))
                     {
                         throw new Exception("SHA12 for file " + tempFilePath + " and file metadata " + fileMetadata.UniqueName);
                     }
-                    signFiles.Add(new SignFilesRequired() { SHA512 = SHA512, DoNotAppendCertificateToFile = fileMetadata.DoNotAppendCertificateToFile, IsPKIFile = fileMetadata.IsPKIFile, PreviousFileID = fileMetadata.FileMetaDataID.ToString() });
+                    signFiles.Add(new SignFilesRequired() { SHA512 = sha512, DoNotAppendCertificateToFile = fileMetadata.DoNotAppendCertificateToFile, IsPKIFile = fileMetadata.IsPKIFile, PreviousFileID = fileMetadata.FileMetaDataID.ToString() });
                 }
             }
         }

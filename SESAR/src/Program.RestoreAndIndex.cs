@@ -56,11 +56,11 @@ namespace SESAR
             {
                 LogHelper.WriteVerbose(instance, string.Format("Found {0} requests", getRestoreRequestAnswer.MessengingRequests.Count), false);
                 // group emails
-                var emailNames = getRestoreRequestAnswer.MessengingRequests.GroupBy(item => item.Recipient.Email);
+                var requestsByEmail = getRestoreRequestAnswer.MessengingRequests.GroupBy(item => item.Recipient.Email);
                 // Requests are grouped by recipient email so one recipient gets one batch of zips
                 // and one set of status updates, even when the requests come from several restore
                 // requests.
-                foreach (var item in emailNames)
+                foreach (var item in requestsByEmail)
                 {
                     // create a directory
                     string temp_dir = Path.Combine(instance.PathReceivedFolder, Guid.NewGuid().ToString());
@@ -103,7 +103,7 @@ namespace SESAR
                         string destination = null;
                         // The default status is FailedMessageNotFound, so a tracking ID missing
                         // from the index is reported as not found without any further assignment.
-                        var restoreRequest = new RestoreRequestTrackingIDStatus() { TrackingID = element.TrackingID, Status = RestoreRequestStatus.FailedMessageNotFound };
+                        var trackingIDStatus = new RestoreRequestTrackingIDStatus() { TrackingID = element.TrackingID, Status = RestoreRequestStatus.FailedMessageNotFound };
                         if (!restoreRequestTrackingIDStatus.ContainsKey(element.RestoreRequestID))
                             restoreRequestTrackingIDStatus.Add(element.RestoreRequestID, new List<RestoreRequestTrackingIDStatus>());
 
@@ -203,9 +203,9 @@ namespace SESAR
 
                             // The status is recorded only after the try/catch, so every message on
                             // the database path gets exactly one entry whatever the outcome.
-                            restoreRequest.Status = requestStatus;
-                            restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(restoreRequest);
-                            flat_list_of_tracking_id.Add(restoreRequest);
+                            trackingIDStatus.Status = requestStatus;
+                            restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(trackingIDStatus);
+                            flat_list_of_tracking_id.Add(trackingIDStatus);
                         }
                         else
                         {
@@ -362,9 +362,9 @@ namespace SESAR
                                     }
                                 }
 
-                                restoreRequest.Status = requestStatus;
-                                restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(restoreRequest);
-                                flat_list_of_tracking_id.Add(restoreRequest);
+                                trackingIDStatus.Status = requestStatus;
+                                restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(trackingIDStatus);
+                                flat_list_of_tracking_id.Add(trackingIDStatus);
                                 // For an unencrypted folder the original index folder is zipped
                                 // directly, which bypasses the hash filtering applied to decrypted
                                 // files.
@@ -374,8 +374,8 @@ namespace SESAR
                             else //destination null
                             {
                                 LogHelper.WriteVerbose(instance, string.Format("Tracking id not found {0}", element.TrackingID), false, false, MessengingLogRequestType.Information, (int)EventIDSESAR.PrepareRestoreRequest, true, EventLogEntryType.Warning);
-                                restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(restoreRequest);
-                                flat_list_of_tracking_id.Add(restoreRequest);
+                                restoreRequestTrackingIDStatus[element.RestoreRequestID].Add(trackingIDStatus);
+                                flat_list_of_tracking_id.Add(trackingIDStatus);
                             }
                         } //else of instance.IgnoreDatabase
 

@@ -350,7 +350,7 @@ namespace SESAR
                     !string.IsNullOrEmpty(instance.AzureAD_Client) && !string.IsNullOrEmpty(instance.AzureAD_Secret) && !string.IsNullOrEmpty(instance.AzureAD_Tenant))
                 {
                     LogHelper.WriteVerbose(instance, "Azure-AD: Start synchronization with azure active directory", false);
-                    string _AzureAD_PlanUserPath = ApplicationPath + @"\" + instance.ConfigName + @"_PlanUsers.txt";
+                    string planUsersPath = ApplicationPath + @"\" + instance.ConfigName + @"_PlanUsers.txt";
                     var scopes = new[] { "https://graph.microsoft.com/.default" };
                     exceptionStep = "Create token credential options";
                     var options = new TokenCredentialOptions
@@ -473,9 +473,9 @@ namespace SESAR
                             throw ex;
                         }
                     }
-                    else if (File.Exists(_AzureAD_PlanUserPath))
+                    else if (File.Exists(planUsersPath))
                     {
-                        planUserInDB = JsonConvert.DeserializeObject<List<PlanUser>>(File.ReadAllText(_AzureAD_PlanUserPath));
+                        planUserInDB = JsonConvert.DeserializeObject<List<PlanUser>>(File.ReadAllText(planUsersPath));
                     }
                     // No earlier record, from the database or the file, counts as a change, so the
                     // first run always imports every user.
@@ -649,7 +649,7 @@ namespace SESAR
                                 // In file mode the whole current list replaces the file, and
                                 // becomes the baseline for the next HasPlanUserListChanged.
                                 string serialisedUsers = JsonConvert.SerializeObject(planUsers);
-                                File.WriteAllText(_AzureAD_PlanUserPath, serialisedUsers);
+                                File.WriteAllText(planUsersPath, serialisedUsers);
                             }
                             LogHelper.WriteVerbose(instance, "Azure-AD: All users have been imported/modified successfuly.", false);
                         }

@@ -50,8 +50,8 @@ namespace SESAR
         {
             // The installer is looked for next to the running service assembly, not in the working
             // directory, which for a service is usually the system folder.
-            string currentExePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string localInstallerPath = Path.Combine(currentExePath, "InstallSesar.exe");
+            string currentExeDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string localInstallerPath = Path.Combine(currentExeDirectory, "InstallSesar.exe");
             while (true)
             {
                 try
@@ -146,7 +146,7 @@ namespace SESAR
                             var updateConfig = new { version = updateGuid, resxPath = "SESAR", resxname = "sesar.exe", serviceName = Program.ServiceName };
                             // A fresh GUID gives each update attempt its own pipe name, so a
                             // previous attempt's pipe cannot be reused.
-                            var namedPipe = Guid.NewGuid().ToString();
+                            var pipeName = Guid.NewGuid().ToString();
 
                             try
                             {
@@ -167,14 +167,14 @@ namespace SESAR
                                     Log(" Launch installer " + pathToInstaller);
                                     // The installer is started before the pipe server exists; it
                                     // has to retry or wait until the pipe below is created.
-                                    ExecuteProcess(pathToInstaller, "upd " + namedPipe);
+                                    ExecuteProcess(pathToInstaller, "upd " + pipeName);
                                     Log("Continue the process after execute");
                                     // Fire and forget: WaitForConnection blocks with no timeout,
                                     // so this task stays alive until the installer connects or the
                                     // process ends.
                                     _ = Task.Run(async () =>
                                     {
-                                        using (NamedPipeServerStream pipeStream = new NamedPipeServerStream(namedPipe, PipeDirection.InOut))
+                                        using (NamedPipeServerStream pipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut))
                                         {
                                             pipeStream.WaitForConnection();
 

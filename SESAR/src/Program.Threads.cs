@@ -719,12 +719,12 @@ namespace SESAR
                                 String[] files = Directory.GetFiles(instance.FallbackDirectory);
                                 if (files.Any())
                                 {
-                                    foreach (String p in files)
+                                    foreach (String fallbackFile in files)
                                     {
                                         // Each fallback file contains the path of a directory to
                                         // migrate, not message data. A file whose path no longer
                                         // exists is simply deleted.
-                                        String content = File.ReadAllText(p);
+                                        String content = File.ReadAllText(fallbackFile);
                                         if (Directory.Exists(content))
                                         {
                                             
@@ -738,7 +738,7 @@ namespace SESAR
                                                 // directory migrated. The directory itself is
                                                 // removed only when DeleteFilesAfterMigration is
                                                 // set.
-                                                File.Delete(p);
+                                                File.Delete(fallbackFile);
                                                 //delete the directory
                                                 try
                                                 {
@@ -755,7 +755,7 @@ namespace SESAR
                                         }
                                         else
                                         {
-                                            File.Delete(p);
+                                            File.Delete(fallbackFile);
                                         }
 
                                     }

@@ -850,7 +850,7 @@ namespace SESAR
                             // Create a tmp folder used to decrypt
                             messageTmpFolder = Path.Combine(instance.PathReceivedFolder, Guid.NewGuid().ToString());
 
-                            string messageFileName = string.Empty;
+                            string fileHash = string.Empty;
                             string originalFilePath = string.Empty;
 
                             if (!Directory.Exists(messageTmpFolder))
@@ -860,13 +860,13 @@ namespace SESAR
 
                             // fSize is not used. Errors come back through getError and are
                             // rethrown so the catch below can sort them.
-                            originalFilePath = DecryptFileForMigration(instance, filePathInDir, messageTmpFolder, out messageFileName, out long fSize, out getError, sekfile);
+                            originalFilePath = DecryptFileForMigration(instance, filePathInDir, messageTmpFolder, out fileHash, out long fSize, out getError, sekfile);
                             if (getError != null)
                             {
                                 throw getError;
                             }
 
-                            if (string.IsNullOrEmpty(originalFilePath) || string.IsNullOrEmpty(messageFileName))
+                            if (string.IsNullOrEmpty(originalFilePath) || string.IsNullOrEmpty(fileHash))
                             {
                                 LogHelper.WriteVerbose(instance, $"Something went wrong while analyzing file for message at {dirPath}", false, false, MessengingLogRequestType.ERROR);
                                 if (Directory.Exists(messageTmpFolder))
@@ -883,7 +883,7 @@ namespace SESAR
                             // UploadFileToDB returns its error instead of throwing. The rethrow
                             // lets the catch below decide whether to stop all migration or only
                             // mark this message.
-                            getError = fileManager.UploadFileToDB(originalFilePath, messageFileName);
+                            getError = fileManager.UploadFileToDB(originalFilePath, fileHash);
                             if (getError != null)
                             {
                                 throw getError;

@@ -141,7 +141,7 @@ namespace SESAR.Config
         }
 
         /// <summary>
-        /// Interval in minutes
+        /// Interval in milliseconds
         /// </summary>
         public int RefreshInterval { get; set; }
 
