@@ -77,13 +77,13 @@ namespace SESAR
         /// <param name="occurredEx">Exception</param>
         /// <param name="keyFile">Path to the key file</param>
         /// <returns></returns>
-        public static string DecryptFileForMigration(SESARConfig instance, string filePath, string unencryptedFilePathDirectory, out string fileHash, out long fileSize, out Exception occuredEx, string keyFile = "")
+        public static string DecryptFileForMigration(SESARConfig instance, string filePath, string unencryptedFilePathDirectory, out string fileHash, out long fileSize, out Exception occurredEx, string keyFile = "")
         {
             // The out values are reset first so every early return leaves an empty hash, zero size
             // and no exception.
             fileHash = string.Empty;
             fileSize = 0;
-            occuredEx = null;
+            occurredEx = null;
             try
             {
                 // The extension check ignores case, so ".SEE" and ".see" take the same path.
@@ -118,7 +118,7 @@ namespace SESAR
                     }
                     else
                     {
-                        occuredEx = new Exception($"Unable to unencrypt the file {filePath}");
+                        occurredEx = new Exception($"Unable to unencrypt the file {filePath}");
                     }
                 }
                 else if (string.Compare(Path.GetExtension(filePath), ".secf", true) == 0)
@@ -150,7 +150,7 @@ namespace SESAR
                         return unencryptedFile;
                     }
 
-                    // A failed .secf decryption returns an empty string with occuredEx still null.
+                    // A failed .secf decryption returns an empty string with occurredEx still null.
                     // The failure is only logged inside DecryptSecfFile.
                     return string.Empty;
                 }
@@ -168,7 +168,7 @@ namespace SESAR
             catch (Exception ex)
             {
                 SESAR.Helpers.LogHelper.WriteVerbose(instance, "Error while analyzing file for migration. Error Message: " + ex.ToString(), verboseDebug: false, isErrorLog: false, messengingLogrequestType: MessengingLogRequestType.SaveToLocal);
-                occuredEx = ex;
+                occurredEx = ex;
             }
 
             return string.Empty;
